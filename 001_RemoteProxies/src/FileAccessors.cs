@@ -1,0 +1,17 @@
+using System.IO;
+
+namespace RemoteProxies
+{
+    interface IFileSystemWrapper
+    {
+        Stream OpenFile(string documentFullFileName, FileMode open, FileAccess read);
+    }
+
+    /// <summary>
+    /// Gives false instead of throwing when the file cannot be opened.
+    /// </summary>
+    interface IFileAccessor
+    {
+        bool TryOpenFile(string documentFullFileName, FileMode open, FileAccess read, out Stream fileStream);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Configuration
+{
+    public enum EmailSourceTypes
+    {
+        Imap,
+        Pop3,
+        Exchange
+    }
+}

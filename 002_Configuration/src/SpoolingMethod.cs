@@ -1,0 +1,8 @@
+namespace Configuration
+{
+    public enum SpoolingMethod
+    {
+        Lpr,
+        Https
+    }
+}

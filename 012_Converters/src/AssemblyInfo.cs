@@ -1,0 +1,5 @@
+using System.Reflection;
+
+[assembly: AssemblyCopyright("")]
+[assembly: AssemblyTrademark("")]
+[assembly: AssemblyCulture("")]

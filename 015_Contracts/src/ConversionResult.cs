@@ -1,0 +1,12 @@
+namespace Contracts
+{
+    /// <summary>
+    /// Only Unsuccesfull yields JobStatus.ConversionFailed.
+    /// </summary>
+    public enum ConversionResult
+    {
+        Unsuccesfull,
+        Success,
+        Unknown
+    }
+}

@@ -1,0 +1,10 @@
+namespace Contracts
+{
+    public interface IDocumentPrinter
+    {
+        /// <summary>
+        /// Outcome is recorded on the document instead of being returned.
+        /// </summary>
+        void PrintDocument(DocumentToPrint document);
+    }
+}

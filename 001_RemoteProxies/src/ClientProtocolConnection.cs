@@ -107,7 +107,7 @@ namespace RemoteProxies
         /// </summary>
         public AuthenticationResult Authenticate(string userName)
         {
-            var result = AuthenticationResult.GeneralError;
+            var result = AuthenticationResult.Refused;
             var answer = string.Empty;
 
             try
@@ -117,7 +117,7 @@ namespace RemoteProxies
                 {
                     answer = AuthenticateByMethodOnConnection(stream, userName, "Email");
                     if (answer.Contains(failedDuplicateEmail))
-                        result = AuthenticationResult.Email;
+                        result = AuthenticationResult.DuplicateUser;
                     else if (!answer.Contains(safeQAuthenticationOk))
                         answer = AuthenticateByMethodOnConnection(stream, userName, "Login");
                 }
@@ -125,18 +125,18 @@ namespace RemoteProxies
             catch (SocketException exception)
             {
                 logger.Error(exception, $"[{loggerInfo}] Could not connect to SafeQ to authenticate user.");
-                result = AuthenticationResult.PrintServerFailure;
+                result = AuthenticationResult.ConnectionFailure;
             }
             catch (IOException exception)
             {
                 logger.Error(exception, $"[{loggerInfo}] Could not write to SafeQ to authenticate user.");
-                result = AuthenticationResult.PrintServerFailure;
+                result = AuthenticationResult.ConnectionFailure;
             }
 
             // An OK answer always wins, even if the second attempt then threw. An answer read
             // before the exception is still checked here.
             if (answer.Contains(safeQAuthenticationOk))
-                result = AuthenticationResult.Ok;
+                result = AuthenticationResult.Accepted;
 
             return result;
         }
@@ -167,11 +167,11 @@ namespace RemoteProxies
         /// </summary>
         private static AuthenticationResult GetResultFromResponse(string response)
         {
-            var result = AuthenticationResult.GeneralError;
+            var result = AuthenticationResult.Refused;
             if (response.Contains(safeQAuthenticationOk))
-                result = AuthenticationResult.Ok;
+                result = AuthenticationResult.Accepted;
             else if (response.Contains(failedDuplicateEmail))
-                result = AuthenticationResult.Email;
+                result = AuthenticationResult.DuplicateUser;
             return result;
         }
 
@@ -194,7 +194,7 @@ namespace RemoteProxies
                 var documentSize = (long) documentData.Length;
 
                 var authResult = AuthenticateByMethodOnConnection(stream, document.Username, authenticationMethod);
-                var authenticated = GetResultFromResponse(authResult) == AuthenticationResult.Ok;
+                var authenticated = GetResultFromResponse(authResult) == AuthenticationResult.Accepted;
                 // The job goes out if the user signed in, or if anonymous jobs are enabled. Only
                 // in the anonymous case is the owner named with "For".
                 var sendAnonymous = authenticated || job.EnableAnonymous;

@@ -97,11 +97,11 @@ namespace RemoteProxies
         {
             if (currentConnection == null)
             {
-                return AuthenticationResult.Failed;
+                return AuthenticationResult.ConnectionFailure;
             }
 
             var result = currentConnection.Authenticate(document.Username);
-            while (result == AuthenticationResult.Failed && IsConnected)
+            while (result == AuthenticationResult.ConnectionFailure && IsConnected)
             {
                 result = currentConnection.Authenticate(document.Username);
             }
@@ -112,7 +112,7 @@ namespace RemoteProxies
         {
             if (currentConnection == null)
             {
-                return PrintResult.Problem;
+                return PrintResult.ConnectionFailure;
             }
 
             if (!TryReadFile(document.FullFileName, out byte[] buffer)) return PrintResult.Failure;
@@ -140,7 +140,7 @@ namespace RemoteProxies
             
             if (!printInfo.PrinterIp.Contains("connection failed")) return PrintResult.Failure;
             
-            return PrintResult.Problem;
+            return PrintResult.ConnectionFailure;
         }
 
         private bool TryReadFile(string filePath, out byte[] buffer)

@@ -116,7 +116,7 @@ namespace RemoteProxies
 
         public AuthenticationResult Authenticate(DocumentToPrint document)
         {
-            if (document.Source == DocumentSourceType.EmailMessage)
+            if (document.Source == DocumentSourceType.Email)
             {
                 return AuthenticateEmail(document);
             }
@@ -133,11 +133,11 @@ namespace RemoteProxies
             // we failed to communicate with Controller
             if (request.Result != RequestResult.Success)
             {
-                return AuthenticationResult.Failed;
+                return AuthenticationResult.ConnectionFailure;
             }
 
             // username resolved from email
-            if (request.Reply.Status == UsernameByEmail.ReplyStatus.Success)
+            if (request.Reply.Status == UsernameByEmail.ReplyStatus.UserFound)
             {
                 var userName = request.Reply.UserName;
                 logger.Info($"Username found for email [{document.Username}]. Using [{userName}] for next processing.");
@@ -156,16 +156,16 @@ namespace RemoteProxies
             // we failed to communicate with controller
             if (request.Result != RequestResult.Success)
             {
-                return AuthenticationResult.Failed;
+                return AuthenticationResult.ConnectionFailure;
             }
 
             // username does not exist
             if (!request.Reply)
             {
-                return AuthenticationResult.InvalidUser;
+                return AuthenticationResult.Refused;
             }
 
-            return AuthenticationResult.Success;
+            return AuthenticationResult.Accepted;
         }
 
         public void Disconnect()

@@ -81,7 +81,7 @@ namespace RemoteProxies
                 if (innerException is HttpRequestException)
                 {
                     logger.Warn($"Problem when sending httpRequest to uri [{request.RequestUri}]: [{innerException.Message}]");
-                    return PrintResult.Problem;
+                    return PrintResult.ConnectionFailure;
                 }
 
                 throw;

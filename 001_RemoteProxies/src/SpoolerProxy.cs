@@ -32,7 +32,7 @@ namespace RemoteProxies
             var endpoint = controllerProxy.CurrentEndpoint; // Save the current endpoint to be sure that will not change.
 
             if (endpoint == null)
-                return PrintResult.Problem;
+                return PrintResult.ConnectionFailure;
 
             var spoolerEndpoint = GetSpoolerEndpoint(endpoint.Host);
             var forceBw = configuration.Finishing.ForceBw || document.Metadata.BW == true;
@@ -57,7 +57,7 @@ namespace RemoteProxies
                     logger.Info($"Printing document successful [{document.FullFileName}] on [{spoolerEndpoint}].");
                     document.PrintInformation = new PrintInfo(true, spoolerEndpoint.Host, forceBw, forceDuplex, 1);
                     break;
-                case PrintResult.Problem:
+                case PrintResult.ConnectionFailure:
                     logger.Error($"Printing document failed [{document.FullFileName}]. None of defined spoolers were accessible.");
                     document.PrintInformation = new PrintInfo(false, "Connection to all spoolers failed", forceBw, forceDuplex, 1);
                     break;
@@ -77,20 +77,20 @@ namespace RemoteProxies
             {                
                 var result = PrintToCurrentSpooler(document, documentData, forceBw, forceDuplex, currentSpooler);
 
-                if (result != PrintResult.Problem) return result;
+                if (result != PrintResult.ConnectionFailure) return result;
                 
                 // We have connection failure to controller spooler. Is there any other spooler?
                 foreach (var spooler in GetSpoolersOtherThenUsed(currentSpooler))
                 {
                     result = PrintToCurrentSpooler(document, documentData, forceBw, forceDuplex, spooler);
 
-                    if (result == PrintResult.Problem) continue;
+                    if (result == PrintResult.ConnectionFailure) continue;
 
                     currentSpooler = spooler;
                     return result;
                 }
 
-                return PrintResult.Problem;
+                return PrintResult.ConnectionFailure;
             }
             catch (Exception ex)
             {

@@ -39,7 +39,7 @@ namespace Configuration
             IgnoreList = ignoreList ?? new HashSet<string> { userName };
             // Port 993 default applies to all types, including Exchange, where it is unused.
             Port = port ?? 993;
-            Secure = secure ?? EmailSecure.IfPossible;
+            Secure = secure ?? EmailSecure.Auto;
             ImplicitSecurityMode = implicitSecurityMode ?? true;
             IgnoreCertificateChainErrors = ignoreCertificateChainErrors ?? false;
             // Timeout is configured in seconds; null gives 60 seconds.

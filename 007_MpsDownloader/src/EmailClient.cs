@@ -49,7 +49,7 @@ namespace MpsDownloader
         {
             switch (options.Secure)
             {
-                case EmailSecure.None:
+                case EmailSecure.False:
                     return SecurityOptions.None;
                 case EmailSecure.Auto:
                     return SecurityOptions.Auto;

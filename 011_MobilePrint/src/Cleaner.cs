@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using Castle.Core.Internal;
 using Configuration;
 using Contracts;
 using NLog;
@@ -54,7 +53,7 @@ namespace MobilePrint
                 return;
             }
 
-            if (document.Status != ProcessingResult.OK)
+            if (document.Status != JobStatus.Processed)
             {
                 MoveDocumentToFailedFolder(document);
             }
@@ -72,7 +71,7 @@ namespace MobilePrint
             {
                 // Iterates over a copy because Delete removes entries from notDeletedFiles while
                 // the loop runs.
-                notDeletedFiles.ToArray().ForEach(Delete);
+                Array.ForEach(notDeletedFiles.ToArray(), Delete);
             }
         }
 

@@ -9,7 +9,7 @@ using NLog;
 namespace MobilePrint
 {
   /// <summary>
-  /// Loads conf\conversion.config once at construction; a missing or malformed file makes
+  /// Loads conf/conversion.config once at construction; a missing or malformed file makes
   /// construction throw.
   /// </summary>
   public class ConversionConfiguration : IConversionConfiguration
@@ -19,7 +19,7 @@ namespace MobilePrint
     /// <summary>
     /// Relative path, resolved against the process working directory.
     /// </summary>
-    private const string conversionConfigFilepath = @"conf\conversion.config";
+    private const string conversionConfigFilepath = "conf/conversion.config";
 
     public HashSet<string> ConverterNames { get; private set; }
 

@@ -40,7 +40,7 @@ namespace MobilePrint
         );
 
       container.Register(
-        Component.For<DocumentConverter>().ImplementedBy<AsposeConverter>()
+        Component.For<DocumentConverter>().ImplementedBy<Converters.Aspose.AsposeConverter>()
         );
 
       container.Register(

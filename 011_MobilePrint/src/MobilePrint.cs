@@ -121,7 +121,7 @@ namespace MobilePrint
       Authenticate(document);
 
       string filename = Path.GetFileName(document.FullFileName);
-      if (document.AuthenticationResult == AuthenticationResult.Success)
+      if (document.AuthenticationResult == AuthenticationResult.Accepted)
       {
         document = documentConverter.ConvertToPdf(document);
         if (document.ConversionResult == ConversionResult.Success)
@@ -212,7 +212,7 @@ namespace MobilePrint
 
     private static void LogAuthenticationResult(DocumentToPrint document, bool fromCache)
     {
-      if (document.AuthenticationResult == AuthenticationResult.Success)
+      if (document.AuthenticationResult == AuthenticationResult.Accepted)
         logger.Info($"Authentication of document [{document.FullFileName}] was successful for user [{document.Username}]{(fromCache ? " (from cache)" : "")}.");
       else
         logger.Error($"Authentication of document [{document.FullFileName}] was not successful for user [{document.Username}]. AuthenticationResult result: [{document.AuthenticationResult}]{(fromCache ? " (from cache)" : "")}.");
@@ -225,7 +225,7 @@ namespace MobilePrint
     private AuthenticationResult AuthenticateUser(DocumentToPrint document)
     {
       var result = authenticator.Authenticate(document);
-      while (result == AuthenticationResult.ConnectionError)
+      while (result == AuthenticationResult.ConnectionFailure)
       {
         StopSourceAndWaitForConnection();
         result = authenticator.Authenticate(document);
@@ -233,7 +233,7 @@ namespace MobilePrint
 
       // With anonymous jobs enabled, any result other than a connection error is turned into
       // Success.
-      return configuration.Job.EnableAnonymous ? AuthenticationResult.Success : result;
+      return configuration.Job.EnableAnonymous ? AuthenticationResult.Accepted : result;
     }
 
     private void StopSourceAndWaitForConnection()
@@ -288,7 +288,7 @@ namespace MobilePrint
     private PrintResult PrintDocument(DocumentToPrint document)
     {
       var result = printServer.Print(document);
-      while (result == PrintResult.ConnectionError)
+      while (result == PrintResult.ConnectionFailure)
       {
         StopSourceAndWaitForConnection();
         result = printServer.Print(document);

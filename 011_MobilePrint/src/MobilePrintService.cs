@@ -9,7 +9,6 @@ using Castle.MicroKernel.Registration;
 using Castle.Windsor;
 using Castle.Windsor.Installer;
 using Common;
-using Common.Converters;
 using Configuration;
 using NLog;
 using RemoteProxies;
@@ -98,7 +97,7 @@ namespace MobilePrint
         {
             try
             {
-                mpsConfiguration = new MpsConfiguration("MobilePrint.exe.config", @"conf\controllerIPs.config");
+                mpsConfiguration = new MpsConfiguration("MobilePrint.exe.config", "conf/controllerIPs.config");
                 // Replaces the default stop timeout of five seconds passed to the base
                 // constructor.
                 gracefulServiceStopTimeout = TimeSpan.FromSeconds(mpsConfiguration.ErrorRecoverySettings.GracefulServiceStopTimeoutSeconds);

@@ -96,8 +96,8 @@ namespace MobilePrint
         public bool ShouldSend(DocumentToPrint document)
         {
             bool hasMailTo = !String.IsNullOrEmpty(document.Metadata.Email);
-            bool isFailedDocument = document.Status != ProcessingResult.OK;
-            bool isMailSent = document.Source == DocumentSourceType.MAIL;
+            bool isFailedDocument = document.Status != JobStatus.Processed;
+            bool isMailSent = document.Source == DocumentSourceType.Email;
             bool sendNotificationSuccess = configuration.MailUserSuccess;
             bool sendNotificationFailure = configuration.MailUserFailure;
 

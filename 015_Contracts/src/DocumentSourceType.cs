@@ -7,6 +7,7 @@ namespace Contracts
     {
         Folder,
         Email,
-        Unknown
+        Unknown,
+        Converted
     }
 }

@@ -34,7 +34,7 @@ namespace Contracts
                     return JobStatus.Processed;
                 if (ConversionResult == ConversionResult.Unsuccesfull)
                     return JobStatus.ConversionFailed;
-                if (AuthenticationResult == AuthenticationResult.ConnectionFailure || (PrintResult ?? false))
+                if (AuthenticationResult == AuthenticationResult.ConnectionFailure || PrintResult == false)
                     return JobStatus.SendFailed;
 
                 // Any other combination, including a job not printed yet, is reported as a

@@ -69,13 +69,13 @@ namespace MailSender {
             // Only an accepted job gets a document list; every other result sends one fixed
             // configured text, and unknown results send an empty body.
             switch (documentsForMail[0].AuthenticationResult) {
-                case AuthenticationResult.AuthenticationOk:
+                case AuthenticationResult.Accepted:
                     return GetMailBodyIfAccepted(documentsForMail);
-                case AuthenticationResult.WrongSenderAddress:
+                case AuthenticationResult.DuplicateUser:
                     return configuration.EmailMessage.MailDuplicateAddress;
-                case AuthenticationResult.AuthenticationFailed:
+                case AuthenticationResult.Refused:
                     return configuration.EmailMessage.MailAuthenticationFailed;
-                case AuthenticationResult.PrintFailed:
+                case AuthenticationResult.ConnectionFailure:
                     return configuration.EmailMessage.MailSendFailed;
                 default:
                     return string.Empty;
@@ -106,9 +106,9 @@ namespace MailSender {
         private void AddDocumentsSuccessToMailBody(List<DocumentToPrint> documentsForMail, StringBuilder mailbody) {
             // Ordering by "not success" puts succeeded documents first, since false sorts before
             // true; each group is then sorted by title.
-            List<DocumentToPrint> docs = documentsForMail.OrderBy(doc => doc.Status != JobStatus.Success).ThenBy(doc => doc.GetDocumentTitle()).ToList();
+            List<DocumentToPrint> docs = documentsForMail.OrderBy(doc => doc.Status != JobStatus.Processed).ThenBy(doc => doc.GetDocumentTitle()).ToList();
             foreach (var doc in docs) {
-                bool success = (doc.Status == JobStatus.Success);
+                bool success = (doc.Status == JobStatus.Processed);
                 mailbody.AppendFormat(success ? documentFormatSuccess : documentFormatFailure, GetDocumentText(doc));
             }
         }
@@ -137,11 +137,11 @@ namespace MailSender {
 
         private string GetDocumentText(DocumentToPrint document) {
             switch (document.Status) {
-                case JobStatus.Success:
+                case JobStatus.Processed:
                     return WebUtility.HtmlEncode(document.GetDocumentTitle()) + " " + configuration.EmailMessage.JobSuccess;
-                case JobStatus.Failure:
+                case JobStatus.ProcessingFailed:
                     return WebUtility.HtmlEncode(document.GetDocumentTitle()) + " " + configuration.EmailMessage.JobProcessingFailed;
-                case JobStatus.SendFailure:
+                case JobStatus.SendFailed:
                     return WebUtility.HtmlEncode(document.GetDocumentTitle()) + " " + configuration.EmailMessage.JobSendFailed;
                 // Any status not listed is reported as a processing failure.
                 default:
@@ -154,7 +154,7 @@ namespace MailSender {
         /// title.
         /// </summary>
         private static string GetSubject(DocumentToPrint document) {
-            string subject = document.Source == DocumentSourceType.SameAttachment
+            string subject = document.Source == DocumentSourceType.Email
                 ? document.Metadata.OriginalSubject
                 : document.GetDocumentTitle();
             return "RE: " + subject;

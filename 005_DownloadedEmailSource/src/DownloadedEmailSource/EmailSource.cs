@@ -247,7 +247,7 @@ namespace DownloadedEmailSource
 				metadata.User,
 				spoolerDocumentFilePath,
 				metadata,
-				ConversionResult.Preprocessed,
+				ConversionResult.Unknown,
 				"",
 				null,
 				DocumentSourceType.Email);

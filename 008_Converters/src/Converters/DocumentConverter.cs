@@ -116,7 +116,7 @@ namespace Converters
                 document.Username,
                 document.ConvertedFileName,
                 document.Metadata,
-                conversionResult == string.Empty ? ConversionResult.Success : ConversionResult.Error,
+                conversionResult == string.Empty ? ConversionResult.Success : ConversionResult.Unsuccesfull,
                 conversionResult,
                 document,
                 DocumentSourceType.Converted
@@ -177,7 +177,7 @@ namespace Converters
                              document.Username,
                              pdfAFilePath,
                              document.Metadata,
-                             ConversionResult.Error,
+                             ConversionResult.Unsuccesfull,
                              "Conversion to PdfA/1a timed out.",
                              document,
                              DocumentSourceType.Converted
@@ -195,7 +195,7 @@ namespace Converters
                              document.Username,
                              pdfAFilePath,
                              document.Metadata,
-                             ConversionResult.Error,
+                             ConversionResult.Unsuccesfull,
                              "Unsuccessfull PdfA/1a conversion: " + e.Message,
                              document,
                              DocumentSourceType.Converted

@@ -271,7 +271,7 @@ namespace HotfolderSource
             }
 
             logger.Info($"Successfully read meta data [{metadata}] for file [{file.FullName}].");
-            yield return new DocumentToPrint(metadata.User, moveToSpool, metadata, ConversionResult.Waiting);
+            yield return new DocumentToPrint(metadata.User, moveToSpool, metadata, ConversionResult.Unknown);
         }
 
         private void OnOldFileDeletionTimerTick(object o)

@@ -54,7 +54,7 @@ namespace Converters.TextFile
             }            
 
             return new DocumentToPrint(document.Username, targetDocumentName, document.Metadata,
-                ConversionResult.Success, string.Empty, document, DocumentSourceType.Internal);
+                ConversionResult.Success, string.Empty, document, DocumentSourceType.Converted);
         }
 
         private static Font GetUniversalFont()

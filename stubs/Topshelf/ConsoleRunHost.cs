@@ -1,6 +1,7 @@
 // Stand-in for Topshelf's console host: starts the service, waits for Ctrl+C (SIGINT) or
 // HostControl.Stop(), then stops the service once. Restart() stops and starts the same instance.
-// Under Mono, SIGINT and SIGTERM stop it too when there is no terminal (UnixSignalWatcher).
+// Under Mono, SIGINT and SIGTERM are caught by UnixSignalWatcher (CancelKeyPress fires there only
+// on a terminal).
 using System;
 using System.Threading;
 

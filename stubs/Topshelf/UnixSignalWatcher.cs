@@ -1,8 +1,8 @@
 // Part of the Topshelf stand-in: under Mono without a terminal (stdin/stdout redirected, run in
 // the background) Console.CancelKeyPress never fires, so SIGINT and SIGTERM are also watched with
-// Mono.Posix's UnixSignal. It is loaded by reflection, so nothing extra is needed elsewhere.
+// Mono.Posix's UnixSignal (always under Mono; on a terminal it takes SIGINT over from the console).
+// It is loaded by reflection, so nothing extra is needed elsewhere.
 using System;
-using System.Collections.Generic;
 using System.Reflection;
 using System.Threading;
 
@@ -15,13 +15,19 @@ namespace Topshelf
         private const string SignumTypeName =
             "Mono.Unix.Native.Signum, Mono.Posix, Version=4.0.0.0, Culture=neutral, PublicKeyToken=0738eb9f132ed756";
 
-        private readonly Dictionary<string, WaitHandle> signals;
+        private static readonly string[] SignalNames = { "SIGINT", "SIGTERM" };
+
+        // A UnixSignal[] (one per name above) and UnixSignal.WaitAny(UnixSignal[], int): waiting
+        // on each signal in turn loses signals when there are several, WaitAny does not.
+        private readonly Array signals;
+        private readonly MethodInfo waitAny;
         private readonly Action<string> onSignal;
         private volatile bool disposed;
 
-        private UnixSignalWatcher(Dictionary<string, WaitHandle> signals, Action<string> onSignal)
+        private UnixSignalWatcher(Array signals, MethodInfo waitAny, Action<string> onSignal)
         {
             this.signals = signals;
+            this.waitAny = waitAny;
             this.onSignal = onSignal;
             var thread = new Thread(Watch) { IsBackground = true, Name = "Topshelf signal watcher" };
             thread.Start();
@@ -39,14 +45,15 @@ namespace Topshelf
             {
                 Type unixSignalType = Type.GetType(UnixSignalTypeName, true);
                 Type signumType = Type.GetType(SignumTypeName, true);
-                var signals = new Dictionary<string, WaitHandle>();
-                foreach (string name in new[] { "SIGINT", "SIGTERM" })
+                MethodInfo waitAny = unixSignalType.GetMethod("WaitAny", new[] { unixSignalType.MakeArrayType(), typeof(int) });
+                Array signals = Array.CreateInstance(unixSignalType, SignalNames.Length);
+                for (int i = 0; i < SignalNames.Length; i++)
                 {
-                    object signum = Enum.Parse(signumType, name);
-                    signals[name] = (WaitHandle)Activator.CreateInstance(unixSignalType, signum);
+                    object signum = Enum.Parse(signumType, SignalNames[i]);
+                    signals.SetValue(Activator.CreateInstance(unixSignalType, signum), i);
                 }
 
-                return new UnixSignalWatcher(signals, onSignal);
+                return new UnixSignalWatcher(signals, waitAny, onSignal);
             }
             catch (Exception e)
             {
@@ -58,7 +65,7 @@ namespace Topshelf
         public void Dispose()
         {
             disposed = true;
-            foreach (WaitHandle signal in signals.Values)
+            foreach (WaitHandle signal in signals)
             {
                 // Closing a UnixSignal puts back the signal's previous handler.
                 signal.Close();
@@ -71,23 +78,23 @@ namespace Topshelf
             {
                 while (!disposed)
                 {
-                    foreach (KeyValuePair<string, WaitHandle> signal in signals)
+                    // Answers the index of the signal that came, or something else on timeout.
+                    int index = (int)waitAny.Invoke(null, new object[] { signals, 250 });
+                    if (!disposed && index >= 0 && index < SignalNames.Length)
                     {
-                        if (!disposed && signal.Value.WaitOne(100, false))
-                        {
-                            signal.Value.GetType().GetMethod("Reset", Type.EmptyTypes).Invoke(signal.Value, null);
-                            onSignal(signal.Key);
-                        }
+                        object signal = signals.GetValue(index);
+                        signal.GetType().GetMethod("Reset", Type.EmptyTypes).Invoke(signal, null);
+                        onSignal(SignalNames[index]);
                     }
                 }
             }
-            catch (ObjectDisposedException)
-            {
-                // Closed while waiting: the host has finished.
-            }
             catch (TargetInvocationException)
             {
-                // Reset on a signal closed meanwhile: the host has finished.
+                // A signal closed while waiting: the host has finished.
+            }
+            catch (ObjectDisposedException)
+            {
+                // A signal closed while waiting: the host has finished.
             }
         }
     }

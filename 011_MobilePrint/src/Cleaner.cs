@@ -86,12 +86,12 @@ namespace MobilePrint
         private void DeleteAllDocumentRelatedFiles(string documentFileName)
         {
             // The name is stripped of two extensions, so "job.pdf.tmp" gives the pattern "job",
-            // and every spool file whose full path contains it is deleted.
+            // and every spool file whose name contains it is deleted.
             string documentFileNamePattern = Path.GetFileNameWithoutExtension(Path.GetFileNameWithoutExtension(documentFileName));
 
             IEnumerable<string> filesToDelete = spoolFolder.GetFiles()
+                                                           .Where(f => f.Name.Contains(documentFileNamePattern))
                                                            .Select(f => f.FullName)
-                                                           .Where(n => n.Contains(documentFileNamePattern))
                                                            .Except(previouslyFailedFiles);
 
             foreach (string fileName in filesToDelete)

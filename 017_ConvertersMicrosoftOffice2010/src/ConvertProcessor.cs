@@ -72,6 +72,14 @@ namespace Converters.MicrosoftOffice2010
                     SetEnviromentBeforeConverting();
                     return ConvertToPdf(inputFile, outputFile);
                 }
+                catch (Exception ex)
+                {
+                    // An application that cannot be created (Office not installed) fails this
+                    // conversion instead of escaping from the converter.
+                    Logger.Error(ex, string.Format("Error during {0} conversion.", name));
+                    ConversionError = string.Format("Unsuccessful {0} conversion {1}", name, ex.Message);
+                    return false;
+                }
                 finally
                 {
                     // Restores the culture because subclasses may change it in

@@ -39,7 +39,7 @@ namespace Converters
         /// <summary>
         /// Default = -1. Timeout for conversion (-1 means infinite)
         /// </summary>
-        protected int conversionTimeout;
+        protected int conversionTimeout = -1;
 
         /// <summary>
         /// Default = -1. Timeout for conversion to Pdf/A-1a (-1 means infinite)

@@ -11,6 +11,7 @@ namespace Converters.LibreOffice
         private static readonly HashSet<string> supportedExtensions = new HashSet<string> { ".doc", ".docx", ".dot", ".dotx", ".odt", ".ott", ".rtf", ".xls", ".xlsx", ".ods", ".ppt", ".pptx", ".odp" };
         private const string converterName = "libreOffice";
         private const string convertorBinaryFile = "LibreOffice/program/soffice.exe";
+        private const string profileFolder = "LibreOffice/profile";
 
         private Fork conversionProcess;
 
@@ -41,8 +42,9 @@ namespace Converters.LibreOffice
             try
             {
                 // The PDF is written into the output folder under the input's name, which is
-                // the converted file name.
-                var exitCode = conversionProcess.Run("--headless", "--convert-to", "pdf", "--outdir", $"\"{Path.GetDirectoryName(outputFile)}\"", $"\"{document.FullFileName}\"");
+                // the converted file name. A profile of its own keeps a LibreOffice already
+                // running for the same user from taking the request over and writing nothing.
+                var exitCode = conversionProcess.Run("-env:UserInstallation=" + new System.Uri(Path.GetFullPath(profileFolder)).AbsoluteUri, "--headless", "--convert-to", "pdf", "--outdir", $"\"{Path.GetDirectoryName(outputFile)}\"", $"\"{document.FullFileName}\"");
                 if (exitCode > 0)
                 {
                     return "External tool returned error: " + exitCode;

@@ -26,7 +26,7 @@ namespace MpsDownloader
         public override IEnumerable<EmailAttachment> Attachments => message.Attachments.Select(att => new AsposeAttachment(att));
         protected override bool HasTextBody => !message.IsBodyHtml && !string.IsNullOrEmpty(message.Body);
         protected override bool HasHtmlBody => message.IsBodyHtml && !string.IsNullOrEmpty(message.Body);
-        protected override string BodyEncoding => message.BodyEncoding?.EncodingName;
+        protected override string BodyEncoding => message.BodyEncoding?.WebName;
 
         public AsposeEmailMessage(string id, MailMessage message, Options options) : base(options)
         {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading.Tasks;
 using Microsoft.Exchange.WebServices.Data;
 
@@ -38,9 +39,9 @@ namespace MpsDownloader
 
         protected override async Task SaveTextBody(string path)
         {
-            using (var fs = File.CreateText(path))
+            using (var fs = new StreamWriter(File.Create(path), BodyEncoding != null ? Encoding.GetEncoding(BodyEncoding) : Encoding.UTF8))
             {
-                // File.CreateText writes UTF-8 whatever BodyEncoding reports.
+                // Written in the encoding that BodyEncoding names, which the metadata records.
                 await fs.WriteAsync(message.Body.Text).ConfigureAwait(false);
             }
         }

@@ -128,6 +128,8 @@ namespace MobilePrint.Tests
             "<ul><li><font color='red'>report.pdf JOB-SEND-FAILED</font></li></ul><br/>FORCED BW<br/><br/>LIST-FOOTER")]
         [InlineData(DocumentSourceType.Email, AuthenticationResult.Accepted, ConversionResult.Unsuccesfull, null, "RE: Quarterly",
             "<ul><li><font color='red'>report.pdf JOB-PROCESSING-FAILED</font></li></ul><br/>LIST-FOOTER")]
+        [InlineData(DocumentSourceType.Email, AuthenticationResult.Accepted, ConversionResult.Unknown, null, "RE: Quarterly",
+            "<ul><li><font color='red'>report.pdf JOB-PROCESSING-FAILED</font></li></ul><br/>LIST-FOOTER")]
         [InlineData(DocumentSourceType.Email, AuthenticationResult.Refused, ConversionResult.Unknown, null, "RE: Quarterly", "<br/><br/>AUTH-FAILED<br/><br/>FOOTER")]
         [InlineData(DocumentSourceType.Email, AuthenticationResult.DuplicateUser, ConversionResult.Unknown, null, "RE: Quarterly", "<br/><br/>DUPLICATE<br/><br/>FOOTER")]
         [InlineData(DocumentSourceType.Email, AuthenticationResult.ConnectionFailure, ConversionResult.Unknown, null, "RE: Quarterly", "<br/><br/>MAIL-SEND-FAILED<br/><br/>FOOTER")]

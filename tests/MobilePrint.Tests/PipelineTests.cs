@@ -122,6 +122,8 @@ namespace MobilePrint.Tests
             File.WriteAllText(Path.Combine(Hotfolder, Path.GetFileNameWithoutExtension(name) + ".ymm"), JsonConvert.SerializeObject(metadata));
         }
 
+        public int JobCount() => Directory.GetFiles(Server.JobsFolder, "*.json").Length;
+
         /// <summary>Job infos the spooler stored.</summary>
         public List<JObject> Jobs() => Directory.GetFiles(Server.JobsFolder, "*.json").Select(f => JObject.Parse(File.ReadAllText(f))).ToList();
 
@@ -150,7 +152,7 @@ namespace MobilePrint.Tests
                 service.Drop("report.pdf", "%PDF-1.4 report", "jan");
                 service.Drop("notes.txt", "some notes", "jan");
 
-                Assert.True(Net.WaitUntil(() => service.Jobs().Count == 2 && RunningService.Names(service.Spool).Length == 0));
+                Assert.True(Net.WaitUntil(() => service.JobCount() == 2 && RunningService.Names(service.Spool).Length == 0));
                 var jobs = service.Jobs();
                 Assert.Equal(new[] { "MPS: notes.txt", "MPS: report.pdf" }, jobs.Select(j => (string)j["Title"]).OrderBy(t => t));
                 Assert.All(jobs, j => Assert.Equal("jan", (string)j["UserName"]));
@@ -201,7 +203,7 @@ namespace MobilePrint.Tests
                 Assert.All(new[] { "part1.xyz", "part2.xyz", "part3.xyz" }, name => Assert.Contains(name, mail.HtmlBody));
                 Assert.Equal(new[] { "part1.xyz", "part2.xyz", "part3.xyz" }, RunningService.Names(service.Failed));
                 Assert.Equal(1, asked);
-                Assert.Empty(service.Jobs());
+                Assert.Equal(0, service.JobCount());
             }
         }
 
@@ -215,11 +217,11 @@ namespace MobilePrint.Tests
                 service.Drop("late.pdf", "%PDF-1.4 late", "jan");
 
                 Assert.True(Net.WaitUntil(() => service.Log.Contains("Connection to SafeQ was lost") && service.Log.Contains("Checking for new jobs stopped.")));
-                Assert.Empty(service.Jobs());
+                Assert.Equal(0, service.JobCount());
                 service.RestartedServer = new StandIn(service.Server.Data);
                 service.RestartedServer.Start();
 
-                Assert.True(Net.WaitUntil(() => service.Jobs().Count == 1, 30000));
+                Assert.True(Net.WaitUntil(() => service.JobCount() == 1, 30000));
                 Assert.True(service.Log.Contains("Connection to SafeQ was restored"));
                 Assert.Equal(2, service.Log.Lines.Count(l => l.Contains("Checking for new jobs with interval")));
             }

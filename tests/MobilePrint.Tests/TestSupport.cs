@@ -68,7 +68,20 @@ namespace MobilePrint.Tests
             LogManager.Configuration = config;
         }
 
-        public IList<string> Lines => target.Logs.ToList();
+        /// <summary>
+        /// Enumerated rather than copied: the target's list holds its lock while it is enumerated, but a
+        /// copy sized by an earlier count fails when the program logs a line in between.
+        /// </summary>
+        public IList<string> Lines
+        {
+            get
+            {
+                var lines = new List<string>();
+                foreach (var line in target.Logs)
+                    lines.Add(line);
+                return lines;
+            }
+        }
 
         public bool Contains(string text) => Lines.Any(l => l.Contains(text));
 

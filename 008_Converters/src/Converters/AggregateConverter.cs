@@ -140,7 +140,7 @@ namespace Converters
         /// </summary>
         private void LogConversion(DocumentToPrint pdfDocument, DocumentConverter converter)
         {
-            string resultMessage = string.Format("Document [{0}] converted [{1}]",
+            string resultMessage = string.Format("Document [{1}] {0}converted",
                                 pdfDocument.ConversionResult == ConversionResult.Success ? string.Empty : "not ",
                                 Path.GetFileName(pdfDocument.FullFileName))
                             + string.Format("{0} ", string.IsNullOrEmpty(pdfDocument.LastErrorMessage) ? string.Empty : " message : [" + pdfDocument.LastErrorMessage + "]")

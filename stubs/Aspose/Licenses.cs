@@ -3,57 +3,48 @@
 // can be set, so the licence checks of the callers stay in force.
 using System.IO;
 
-namespace Aspose.Words
+namespace Aspose
 {
-    public class License
+    public abstract class RefusedLicense
     {
         public void SetLicense(Stream stream)
         {
             throw StandIn.LicenceRefused();
         }
+    }
+}
+
+namespace Aspose.Words
+{
+    public class License : RefusedLicense
+    {
     }
 }
 
 namespace Aspose.Cells
 {
-    public class License
+    public class License : RefusedLicense
     {
-        public void SetLicense(Stream stream)
-        {
-            throw StandIn.LicenceRefused();
-        }
     }
 }
 
 namespace Aspose.Slides
 {
-    public class License
+    public class License : RefusedLicense
     {
-        public void SetLicense(Stream stream)
-        {
-            throw StandIn.LicenceRefused();
-        }
     }
 }
 
 namespace Aspose.Pdf
 {
-    public class License
+    public class License : RefusedLicense
     {
-        public void SetLicense(Stream stream)
-        {
-            throw StandIn.LicenceRefused();
-        }
     }
 }
 
 namespace Aspose.Email
 {
-    public class License
+    public class License : RefusedLicense
     {
-        public void SetLicense(Stream stream)
-        {
-            throw StandIn.LicenceRefused();
-        }
     }
 }

@@ -44,7 +44,7 @@ namespace RemoteProxies
                     fileStream = fileSystemWrapper.OpenFile(path, FileMode.Open, FileAccess.Read);
                     return true;
                 }
-                catch (IOException e) // File is being used by another process.
+                catch (IOException e) when (!(e is FileNotFoundException) && !(e is DirectoryNotFoundException)) // File is being used by another process.
                 {
                     Task.Delay(delay).Wait();
                     logger.Error(e, string.Format("File [{0}] cannot be opened. Attempt [{1}/{2}]", path, cycles, attempts));

@@ -30,9 +30,10 @@ namespace RemoteProxies
             GZipStream compressedContent = new GZipStream(stream, CompressionLevel.Fastest, leaveOpen: true);
             return content
                 .CopyToAsync(compressedContent, bufferSize)
-                .ContinueWith(_ =>
+                .ContinueWith(copy =>
                 {
                     compressedContent.Dispose();
+                    copy.GetAwaiter().GetResult(); // A failed read or write fails the upload.
                 });
         }
 

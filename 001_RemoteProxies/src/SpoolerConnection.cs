@@ -18,6 +18,7 @@ namespace RemoteProxies
 
         private int initialized;
         private HttpClient httpClient;
+        private readonly object initializing = new object();
 
         public SpoolerConnection(IConfiguration configuration)
         {
@@ -26,16 +27,20 @@ namespace RemoteProxies
 
         private void InitializeIfNecessary()
         {
-            if(Interlocked.CompareExchange(ref initialized, 1, 0) == 1) return;
-
-            if (configuration.Http.IgnoreCertificateChainErrors)
+            // A second caller waits here until the first has created the client.
+            lock (initializing)
             {
-                ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
-                    (errors & ~SslPolicyErrors.RemoteCertificateChainErrors) == SslPolicyErrors.None;
-            }
+                if(Interlocked.CompareExchange(ref initialized, 1, 0) == 1) return;
 
-            ServicePointManager.DefaultConnectionLimit = configuration.Http.MaxConnections;
-            httpClient = new HttpClient {Timeout = configuration.Http.RequestTimeout};
+                if (configuration.Http.IgnoreCertificateChainErrors)
+                {
+                    ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                        (errors & ~SslPolicyErrors.RemoteCertificateChainErrors) == SslPolicyErrors.None;
+                }
+
+                ServicePointManager.DefaultConnectionLimit = configuration.Http.MaxConnections;
+                httpClient = new HttpClient {Timeout = configuration.Http.RequestTimeout};
+            }
         }
 
         public PrintResult Send(Endpoint spooler, JobInfo jobInfo, Stream documentData)
@@ -72,8 +77,8 @@ namespace RemoteProxies
 
             try
             {
-                var result = httpClient.SendAsync(request).Result;
-                return result.IsSuccessStatusCode ? PrintResult.Success : PrintResult.Failure;
+                using (var result = httpClient.SendAsync(request).Result)
+                    return result.IsSuccessStatusCode ? PrintResult.Success : PrintResult.Failure;
             }
             catch (Exception ex)
             {

@@ -102,7 +102,7 @@ namespace RemoteProxies
         private List<Endpoint> GetSpoolersOtherThenUsed(Endpoint usedSpooler)
         {
             return configuration.Communicator.ControllerHosts
-                .Where(host => usedSpooler == null || !usedSpooler.Host.Contains(host))
+                .Where(host => usedSpooler == null || usedSpooler.Host != host)
                 .Select(GetSpoolerEndpoint)
                 .ToList();
         }
@@ -114,7 +114,8 @@ namespace RemoteProxies
 
             var jobInfo = new JobInfo(Guid.NewGuid(), document.GetDocumentTitle(configuration.Job.Prefix), documentData.Length,
                 document.Username, forceBw, forceDuplex);
-            
+            // A spooler tried before may have read the stream: each one gets the document from its start.
+            documentData.Position = 0;
             return spoolerConnection.Send(spooler, jobInfo, documentData);
         }
 

@@ -23,9 +23,9 @@ namespace Configuration
         public virtual int RequestTimeoutInMinutes => (int)this["requestTimeoutInMinutes"];
 
         /// <summary>
-        /// Defaults to true when the attribute is absent.
+        /// Defaults to false when the attribute is absent.
         /// </summary>
-        [ConfigurationProperty("ignoreCertificateChainErrors", DefaultValue = true)]
+        [ConfigurationProperty("ignoreCertificateChainErrors", DefaultValue = false)]
         public virtual bool IgnoreCertificateChainErrors => (bool)this["ignoreCertificateChainErrors"];
     }
 }

@@ -300,7 +300,7 @@ namespace Configuration
             this.correctSlideSize = GetValue(properties, keyCorrectSlideSize, true);
             this.spoolerHttpPort = GetValue(properties, keySpoolerHttpPort, 5559);
             this.secureHttp = GetValue(properties, keySecureHttp, true);
-            this.securityProtocols = GetValue(properties, keySecurityProtocols, "Ssl3, Tls, Tls11, Tls12");
+            this.securityProtocols = GetValue(properties, keySecurityProtocols, "Tls, Tls11, Tls12");
             this.mailUserSuccess = GetValue(properties, keyMailUserSuccess, false);
             this.mailUserFailure = GetValue(properties, keyMailUserFailure, false);
 

@@ -39,6 +39,6 @@ namespace Configuration
             return protocol;
         }
 
-        public static SecurityProtocolType Default => SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+        public static SecurityProtocolType Default => SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
     }
 }

@@ -2,6 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
 using Castle.MicroKernel.Registration;
 using Castle.Windsor;
 using Castle.Windsor.Installer;
@@ -243,8 +248,81 @@ namespace MobilePrint.Tests
             }
         }
 
+        /// <summary>A spooler that reads the whole upload and hangs up without an answer.</summary>
+        private static void ReadUploadAndHangUp(TcpListener listener)
+        {
+            using (var client = listener.AcceptTcpClient())
+            {
+                var stream = client.GetStream();
+                var head = "";
+                while (!head.EndsWith("\r\n\r\n"))
+                    head += (char)stream.ReadByte();
+                if (head.Contains("100-continue"))
+                    stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 100 Continue\r\n\r\n"), 0, 25);
+                var body = new byte[int.Parse(Regex.Match(head, @"Content-Length: (\d+)", RegexOptions.IgnoreCase).Groups[1].Value)];
+                for (var read = 0; read < body.Length;)
+                    read += stream.Read(body, read, body.Length - read);
+            }
+        }
+
+        [Fact]
+        public void SpoolerThatHangsUpDuringTheUploadIsFollowedByTheNextWithTheWholeDocument()
+        {
+            using (var folder = new WorkingFolder())
+            using (var controller = ServerSide.Start("127.0.0.1", folder.File("jobs1"), controllerPort: Net.FreePort()))
+            {
+                var spoolerPort = Net.FreePort();
+                folder.WriteVersion6(controller.Data.ControllerPort, $"port=\"{spoolerPort}\" secure=\"false\" compression=\"false\"", "",
+                    "127.0.0.1", "127.0.0.2");
+                var pdf = folder.Pdf();
+                var hangingUp = new TcpListener(IPAddress.Loopback, spoolerPort);
+                hangingUp.Start();
+                var upload = Task.Run(() => ReadUploadAndHangUp(hangingUp));
+                using (var wiring = new Wiring())
+                using (var otherSpooler = ServerSide.Start("127.0.0.2", folder.File("jobs2"), spoolerPort: spoolerPort))
+                {
+                    Assert.True(wiring.Get<IAuthenticator>().Connect());
+                    var document = ServerSide.Document("alice", pdf);
+
+                    Assert.Equal(PrintResult.Success, wiring.Get<IPrintServer>().Print(document));
+
+                    Assert.True(upload.Wait(5000));
+                    Assert.Equal("127.0.0.2", document.PrintInformation.PrinterIp);
+                    Assert.Equal(File.ReadAllBytes(pdf), ServerSide.Jobs(otherSpooler.JobsFolder).Single().data);
+                }
+                hangingUp.Stop();
+            }
+        }
+
+        /// <summary>A document whose reading fails after its first bytes.</summary>
+        private class UnreadableRest : MemoryStream
+        {
+            public UnreadableRest(byte[] data) : base(data) { }
+            public override int Read(byte[] buffer, int offset, int count) =>
+                Position > 0 ? throw new IOException("Read error") : base.Read(buffer, offset, Math.Min(count, 100));
+        }
+
+        [Fact]
+        public void CompressedUploadOfADocumentThatCannotBeReadToItsEndIsNotPrinted()
+        {
+            using (var folder = new WorkingFolder())
+            using (var standIn = Net.StartStandIn(folder.File("jobs"), ServerSide.ServerMap(), ServerSide.Users))
+            {
+                folder.WriteVersion6(standIn.Data.ControllerPort, $"port=\"{standIn.Data.SpoolerHttpPort}\" secure=\"false\" compression=\"true\"");
+                using (var wiring = new Wiring())
+                {
+                    var data = new UnreadableRest(File.ReadAllBytes(folder.Pdf()));
+                    var jobInfo = new JobInfo(Guid.NewGuid(), "MPS: report.pdf", data.Length, "alice");
+
+                    Assert.Equal(PrintResult.ConnectionFailure,
+                        wiring.Get<ISpoolerConnection>().Send(new Endpoint("127.0.0.1", standIn.Data.SpoolerHttpPort, "http"), jobInfo, data));
+                    Assert.Empty(ServerSide.Jobs(standIn.JobsFolder));
+                }
+            }
+        }
+
         [Theory]
-        [InlineData("missing.pdf", 2)] // not found: tried again as often as the settings say
+        [InlineData("missing.pdf", 0)] // not found: given up at once
         [InlineData("", 0)]            // not a path: given up at once
         public void FileThatCannotBeOpenedGivesFailure(string fileName, int retries)
         {
@@ -383,6 +461,25 @@ namespace MobilePrint.Tests
                     Assert.Equal(protocols, configuration.SecurityProtocols);
                     Assert.Equal(port, configuration.Http.SpoolerPort);
                     Assert.Equal(secure, configuration.Http.Secure);
+                }
+            }
+        }
+
+        [Fact]
+        public void SettingsLeftOutKeepCertificateChainChecksAndLeaveSsl3Out()
+        {
+            using (var folder = new WorkingFolder())
+            {
+                folder.WriteServiceSettings("version=\"6\"", "<http />", "127.0.0.1");
+                using (var wiring = new Wiring())
+                {
+                    var configuration = wiring.Get<IConfiguration>();
+                    Assert.True(configuration.Initialize().Wait(5000));
+
+                    Assert.False(configuration.Http.IgnoreCertificateChainErrors);
+                    Assert.Equal(System.Net.SecurityProtocolType.Tls | System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12,
+                        SecurityProtocolsHelper.Parse(configuration.SecurityProtocols));
+                    Assert.Equal(SecurityProtocolsHelper.Parse(configuration.SecurityProtocols), SecurityProtocolsHelper.Parse("none of them"));
                 }
             }
         }

@@ -37,8 +37,8 @@ namespace Configuration
             Password = passsword;
             // With no ignore list, mail from the source account itself is ignored.
             IgnoreList = ignoreList ?? new HashSet<string> { userName };
-            // Port 993 default applies to all types, including Exchange, where it is unused.
-            Port = port ?? 993;
+            // Port 995 default for POP3, 993 for the other types, including Exchange, where it is unused.
+            Port = port ?? (type == EmailSourceTypes.Pop3 ? 995 : 993);
             Secure = secure ?? EmailSecure.Auto;
             ImplicitSecurityMode = implicitSecurityMode ?? true;
             IgnoreCertificateChainErrors = ignoreCertificateChainErrors ?? false;

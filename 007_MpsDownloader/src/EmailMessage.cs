@@ -181,8 +181,9 @@ namespace MpsDownloader
             }
             catch (Exception ex)
             {
-                // A failed metadata write is only logged, and the document itself is still saved.
+                // A failed metadata write fails the save, so the message is not recorded as processed.
                 logger.Error(ex, $"Failed to save meta data to file [{metaFilePath}].");
+                throw;
             }
         }
 

@@ -9,8 +9,8 @@ namespace MpsDownloader
 {
     /// <summary>
     /// Runs one polling pass per ProcessMessages call. It lists ids on the server, skips ids
-    /// already recorded in the processed-ids file, saves the rest, records them, then deletes them
-    /// on the server.
+    /// already recorded in the processed-ids file (deleting them on the server once more), saves the
+    /// rest, records them, then deletes them on the server.
     /// </summary>
     public class EmailProcessor : IDisposable
     {
@@ -106,17 +106,18 @@ namespace MpsDownloader
             }
 
             var notProcessedMessages = messagesToDownload
-                // Ignore messages with IDs already processed, but don't delete them from the server yet - deletion can fail, e.g. due to the network timeout,
-                // while the downloaded file is already processed
+                // Ignore messages with IDs already processed - their deletion failed, e.g. due to the network timeout,
+                // while the downloaded file is already processed - and delete them once more below
                 .Where(id => !processedMessages.Contains(id))
                 .ToList();
 
             // Remove already deleted ids from processedMessages
-            var intersect = processedMessages.Intersect(messagesToDownload);
+            var intersect = processedMessages.Intersect(messagesToDownload).ToList();
             // The file keeps only recorded ids the server still lists. Example: the file holds
-            // A,B,C and the server lists B,C,D. The file becomes B,C and D is returned for
-            // download.
+            // A,B,C and the server lists B,C,D. The file becomes B,C, B and C are deleted on the
+            // server and D is returned for download.
             File.WriteAllLines(processedMessagesPath, intersect);
+            intersect.ForEach(DeleteMessage);
 
             return notProcessedMessages;
         }
@@ -134,8 +135,8 @@ namespace MpsDownloader
                 {
                     await message.Save().ConfigureAwait(false);
                     // The id is recorded after the files are written and before the server delete.
-                    // A delete that throws leaves the message on the server, but it is skipped on
-                    // the next pass instead of being saved twice.
+                    // A delete that throws leaves the message on the server, but on the next pass
+                    // it is deleted again instead of being saved twice.
                     File.AppendAllLines(processedMessagesPath, new[] { messageId });  // Add it at the end
                     DeleteMessage(messageId);
                 }

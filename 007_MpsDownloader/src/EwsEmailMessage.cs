@@ -25,7 +25,7 @@ namespace MpsDownloader
         public override IEnumerable<EmailAttachment> Attachments => !message.HasAttachments ? (IEnumerable<EmailAttachment>)new EmailAttachment[0] :
                 message.Attachments.Where(a => !a.IsInline && a as FileAttachment != null).Select(a => new EwsAttachment(a as FileAttachment));
         protected override bool HasTextBody => (message.Body.BodyType == BodyType.Text) ? !string.IsNullOrEmpty(message?.TextBody?.Text) : false;
-        protected override bool HasHtmlBody => (message.Body.BodyType == BodyType.HTML) ? !string.IsNullOrEmpty(message?.TextBody?.Text) : false;
+        protected override bool HasHtmlBody => (message.Body.BodyType == BodyType.HTML) ? !string.IsNullOrEmpty(message?.Body?.Text) : false;
         /// <summary>
         /// The charset of the MIME content is what the metadata records as the text body's
         /// encoding.

@@ -34,9 +34,9 @@ namespace MpsDownloader
 			if (args.Length != 15)
 		      throw new Exception("Incorrect count of input arguments received [" + args.Length + "] / expected [" + 15 + "].");
 			int argIndex = 0;
-			// Parsed by name without case sensitivity. A numeric argument maps by position in
-			// EmailType.
-			Enum.TryParse(args[argIndex++], true, out Type);
+			// Parsed by name without case sensitivity; an unknown name throws. A numeric argument
+			// maps by position in EmailType.
+			Type = (EmailType) Enum.Parse(typeof(EmailType), args[argIndex++], true);
 			Host = args[argIndex++];
 			Port = int.Parse(args[argIndex++], NumberStyles.Number);
 			Secure = (EmailSecure) Enum.Parse(typeof(EmailSecure), args[argIndex++], true);

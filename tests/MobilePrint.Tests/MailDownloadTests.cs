@@ -280,7 +280,7 @@ namespace MobilePrint.Tests
         [InlineData(EmailSourceTypes.Imap)]
         [InlineData(EmailSourceTypes.Pop3)]
         [InlineData(EmailSourceTypes.Exchange)]
-        public async Task RecordedMessagesAreNotSavedAgainAndIdsNoLongerOnTheServerAreDropped(EmailSourceTypes type)
+        public async Task RecordedMessagesAreDeletedWithoutBeingSavedAgainAndIdsNoLongerOnTheServerAreDropped(EmailSourceTypes type)
         {
             using (var folder = new WorkingFolder())
             {
@@ -305,8 +305,21 @@ namespace MobilePrint.Tests
                 Assert.Equal(recorded, lines[0]);
                 Assert.Equal(2, lines.Length);
                 Assert.NotEqual(recorded, lines[1]);
-                // The recorded message is left on the server; the new one is deleted once saved.
-                Assert.Equal(new[] { "Invoice March" }, server.Remaining(type, MailServerFixture.User));
+                // The recorded message, whose delete had failed, is deleted now; the new one once saved.
+                Assert.Empty(server.Remaining(type, MailServerFixture.User));
+            }
+        }
+
+        [Fact]
+        public async Task DownloaderRefusesAnUnknownMailType()
+        {
+            using (var folder = new WorkingFolder())
+            {
+                Assert.Equal(EmailType.Pop3, (await DownloaderOptions(folder, EmailSourceElement(EmailSourceTypes.Pop3))).Type);
+
+                var arguments = RecordedArguments();
+                arguments[0] = "Pop";
+                Assert.Throws<ArgumentException>(() => new Options(arguments));
             }
         }
 

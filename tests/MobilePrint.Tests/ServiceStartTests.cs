@@ -50,7 +50,7 @@ namespace MobilePrint.Tests
                 Assert.Equal(new[] { "127.0.0.1" }, settings.Communicator.ControllerHosts);
                 var mailbox = settings.EmailSources.Single();
                 Assert.Equal("s3cret", mailbox.Password);
-                Assert.Equal(993, mailbox.Port);
+                Assert.Equal(995, mailbox.Port);
                 Assert.Equal(EmailSecure.Auto, mailbox.Secure);
 
                 Assert.True(host.Stopped.Wait(15000));

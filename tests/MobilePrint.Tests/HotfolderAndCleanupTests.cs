@@ -63,6 +63,11 @@ namespace MobilePrint.Tests
                     Assert.Equal(new[] { "b.pdf" }, Directory.GetFiles(folder.File("hot")).Select(Path.GetFileName));
                     Assert.Empty(Directory.GetFiles(folder.File("hot/MutualExclusion")));
 
+                    // Metadata still being written: the file waits in the hotfolder.
+                    folder.File("hot/b.ymm", "");
+                    Assert.False(received.TryTake(out _, 500));
+                    Assert.Equal(new[] { "b.pdf", "b.ymm" }, Directory.GetFiles(folder.File("hot")).Select(Path.GetFileName).OrderBy(n => n));
+
                     folder.File("hot/b.ymm", JsonConvert.SerializeObject(new Metadata { User = "bob" }));
                     Assert.True(received.TryTake(out document, 10000));
                     Assert.Equal(("bob", folder.File("Spool/b.pdf")), (document.Username, document.FullFileName));

@@ -201,9 +201,9 @@ namespace HotfolderSource
             }
             finally
             {
-                // The null check allows for Dispose having cleared the timer while a tick was
-                // running.
-                folderScanTimer?.Change(downloadInterval, Timeout.InfiniteTimeSpan);
+                // The null check and the catch allow for Dispose having cleared or disposed the
+                // timer while a tick was running.
+                try { folderScanTimer?.Change(downloadInterval, Timeout.InfiniteTimeSpan); } catch (ObjectDisposedException) { }
             }
         }
 
@@ -236,6 +236,9 @@ namespace HotfolderSource
                 var receivedMetadata = File.ReadAllText(metadataFilePath);
                 metadata = (Metadata)JsonConvert.DeserializeObject(receivedMetadata, typeof(Metadata));
                 logger.Debug($"Received meta data : [{receivedMetadata}].");
+                // An empty metadata file is still being written: the file is retried on a later scan.
+                if (metadata == null)
+                    yield break;
                 // The move is the lock. If another instance has already moved the file, this
                 // throws, and the file is skipped.
                 File.Move(file.FullName, moveToMutualExclusion);
@@ -292,7 +295,7 @@ namespace HotfolderSource
             }
             finally
             {
-                oldFileDeletionTimer?.Change(oldFileDeletionInterval, Timeout.InfiniteTimeSpan);
+                try { oldFileDeletionTimer?.Change(oldFileDeletionInterval, Timeout.InfiniteTimeSpan); } catch (ObjectDisposedException) { }
             }
         }
 

@@ -41,9 +41,11 @@ namespace MobilePrint
       {
         // Only XmlException is caught and logged; a missing file raises an IO exception that
         // passes through without this log entry.
-        var reader = File.OpenText(conversionConfigFilepath);
-        var document = XDocument.Load(reader);
-        return document.Element("conversionConfig");
+        using (var reader = File.OpenText(conversionConfigFilepath))
+        {
+          var document = XDocument.Load(reader);
+          return document.Element("conversionConfig");
+        }
       }
       catch (XmlException exception)
       {

@@ -49,15 +49,12 @@ namespace MobilePrint
 
         private void SendProcessingResult(DocumentToPrint document)
         {
-            if (!ShouldSend(document))
-            {
-                return;
-            }
-
-            // Counts of zero or one are treated as a single document and mailed at once.
+            // Counts of zero or one are treated as a single document and mailed at once. Every
+            // document of a group is collected, so the group completes; ShouldSend picks its mail.
             if (document.Metadata.NumberOfDocumentsInGroup <= 1)
             {
-                mailSender.SendProcessingResult(new List<DocumentToPrint> { document });
+                if (ShouldSend(document))
+                    mailSender.SendProcessingResult(new List<DocumentToPrint> { document });
             }
             else
             {
@@ -76,13 +73,15 @@ namespace MobilePrint
                     List<DocumentToPrint> documentsInEmail = documentsInEmails[document.Metadata.GroupId];
                     documentsInEmail.Add(document);
 
-                    // The group mail is sent only when the last expected document arrives; the
-                    // entry is then removed so the group ID can be reused.
+                    // The group mail, of the documents that ShouldSend picks, is sent only when the last
+                    // expected document arrives; the entry is then removed so the group ID can be reused.
                     if (document.Metadata.NumberOfDocumentsInGroup == documentsInEmail.Count)
                     {
                         documentsInEmails.Remove(document.Metadata.GroupId);
 
-                        mailSender.SendProcessingResult(documentsInEmail);
+                        var documentsToSend = documentsInEmail.FindAll(ShouldSend);
+                        if (documentsToSend.Count > 0)
+                            mailSender.SendProcessingResult(documentsToSend);
                     }
                 }
                 else

@@ -155,7 +155,7 @@ namespace MobilePrint.Tests
         }
 
         [Fact]
-        public void GroupResultIsMailedOnceWithTheFinishedDocumentsBeforeTheFailedOnes()
+        public void GroupResultIsMailedOnceWithTheFinishedDocumentsBeforeTheFailedOnesOfThoseThatQualify()
         {
             using (var service = new RunningService(false))
             {
@@ -172,6 +172,14 @@ namespace MobilePrint.Tests
                 Assert.False(Net.WaitUntil(() => service.Smtp.Messages.Count > 1, 1000));
                 Assert.Contains("<ul><li>a.pdf JOB-OK</li><li>b.pdf JOB-OK</li><li><font color='red'>c.pdf JOB-SEND-FAILED</font></li></ul>",
                     service.Smtp.Messages.Single().HtmlBody);
+
+                // Not submitted by mail: the success is not mailed, the failure is once the group is complete.
+                var folderGroup = Guid.NewGuid();
+                finisher.Finish(Document(service, "d.pdf", DocumentSourceType.Folder, AuthenticationResult.Accepted, ConversionResult.Success, true, folderGroup, 2));
+                finisher.Finish(Document(service, "e.pdf", DocumentSourceType.Folder, AuthenticationResult.Accepted, ConversionResult.Success, false, folderGroup, 2));
+
+                Assert.True(Net.WaitUntil(() => service.Smtp.Messages.Count > 1));
+                Assert.Contains("<ul><li><font color='red'>e.pdf JOB-SEND-FAILED</font></li></ul>", service.Smtp.Messages[1].HtmlBody);
             }
         }
     }

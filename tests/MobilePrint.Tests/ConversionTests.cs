@@ -167,10 +167,11 @@ namespace MobilePrint.Tests
         }
 
         [Theory]
-        [InlineData("true", true, ConversionResult.Success, "a.A.pdf")]
-        [InlineData("try", false, ConversionResult.Success, "a.pdf")]
-        [InlineData("true", false, ConversionResult.Unsuccesfull, "a.A.pdf")]
-        public void EnsurePdfAConvertsThroughRegisteredGhostscriptAndTryKeepsThePlainPdfWhenItFails(string ensurePdfA, bool ghostscriptPresent, ConversionResult expected, string resultName)
+        [InlineData("true", true, ConversionResult.Success, "a.A.pdf", null)]
+        [InlineData("try", false, ConversionResult.Success, "a.pdf", null)]
+        [InlineData("true", false, ConversionResult.Unsuccesfull, "a.A.pdf", null)]
+        [InlineData("true", true, ConversionResult.Unsuccesfull, "a.A.pdf", "Hello, this is no PDF")]
+        public void EnsurePdfAConvertsThroughRegisteredGhostscriptAndTryKeepsThePlainPdfWhenItFails(string ensurePdfA, bool ghostscriptPresent, ConversionResult expected, string resultName, string malformedContent)
         {
             // A version above any real installation, so GhostScriptFinder picks this entry.
             const string gpl = @"SOFTWARE\GPL Ghostscript", key = gpl + @"\99.00";
@@ -183,7 +184,7 @@ namespace MobilePrint.Tests
                 {
                     if (ghostscriptPresent)
                         Run("ln", $"-s /usr/bin/gs {folder.File("gs/gswin64c.exe")}");
-                    var document = Spooled(folder, "a.pdf");
+                    var document = Spooled(folder, "a.pdf", content: malformedContent == null ? null : Encoding.ASCII.GetBytes(malformedContent));
                     Assert.True(converter.Initialize(settings));
 
                     var result = converter.ConvertToPdf(document);
@@ -194,7 +195,7 @@ namespace MobilePrint.Tests
                         Assert.Contains("Hello pdf", PdfText(result.FullFileName));
                     else
                         Assert.StartsWith("Unsuccessfull PdfA/1a conversion", result.LastErrorMessage);
-                    if (ghostscriptPresent)
+                    if (ghostscriptPresent && malformedContent == null)
                         Assert.Contains("pdfaid:part", File.ReadAllText(result.FullFileName));
                 }
                 finally

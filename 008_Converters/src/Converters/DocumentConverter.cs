@@ -247,14 +247,21 @@ namespace Converters
                 throw new ApplicationException("Cannot start GhostScript conversion.");
             }
 
-            // On timeout the process is killed and false is returned; the exit code is not
-            // checked.
+            // On timeout the process is killed and false is returned; a non-zero exit code
+            // throws.
             if (ghostScript.WaitForExit(pdfAConversionTimeout))
             {
+                var exitCode = ghostScript.ExitCode;
+                ghostScript.Dispose();
                 ghostScript = null;
+                if (exitCode != 0)
+                {
+                    throw new ApplicationException($"GhostScript conversion failed with exit code {exitCode}.");
+                }
                 return true;
             }
             ghostScript.Kill();
+            ghostScript.Dispose();
             ghostScript = null;
             return false;
         }

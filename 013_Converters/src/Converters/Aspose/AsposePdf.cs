@@ -77,8 +77,8 @@ namespace Converters.Aspose
         private static string ReadFile(string documentFileName, Encoding encoding)
         {
             string content = null;
-            // Returns null when the file is missing or unreadable, and the text fragment is then
-            // built from null.
+            // Returns null when the file is missing, and the text fragment is then built from
+            // null; a read error is logged and thrown on, so the conversion fails.
             if (File.Exists(documentFileName))
             {
                 try
@@ -88,6 +88,7 @@ namespace Converters.Aspose
                 catch (Exception ex)
                 {
                     logger.Warn(ex, "There was an error during reading a file.");
+                    throw;
                 }
             }
 

@@ -3,7 +3,6 @@
 // their linked resources; it loads a message from a MIME/MHTML file, and saving it as MHTML
 // writes the MIME message itself to the file.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -111,10 +110,7 @@ namespace Aspose.Email
         }
     }
 
-    /// <summary>
-    /// Enumerating a message gives the same views as AlternateViews.
-    /// </summary>
-    public class MailMessage : IEnumerable<AlternateView>
+    public class MailMessage
     {
         private readonly MimeMessage message;
         private readonly TextPart bodyPart;
@@ -189,21 +185,16 @@ namespace Aspose.Email
         public IList<AlternateView> AlternateViews => views;
 
         /// <summary>
+        /// The resources of the view that holds the body, empty when the body has none.
+        /// </summary>
+        public IList<LinkedResource> LinkedResources { get; private set; } = new List<LinkedResource>();
+
+        /// <summary>
         /// Writes the MIME message to the file, which is the message as MHTML.
         /// </summary>
         public void Save(string path, SaveOptions options)
         {
             message.WriteTo(path);
-        }
-
-        public IEnumerator<AlternateView> GetEnumerator()
-        {
-            return views.GetEnumerator();
-        }
-
-        IEnumerator IEnumerable.GetEnumerator()
-        {
-            return GetEnumerator();
         }
 
         /// <summary>
@@ -251,6 +242,8 @@ namespace Aspose.Email
                     break;
                 case TextPart text when IsBodyText(text):
                     views.Add(new AlternateView(resources));
+                    if (text == bodyPart)
+                        LinkedResources = resources;
                     break;
                 default:
                     attachments.Add(new Attachment(entity));

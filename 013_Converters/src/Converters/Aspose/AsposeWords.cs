@@ -36,7 +36,7 @@ namespace Converters.Aspose
                 resourceNames = new HashSet<string>();
                 foreach (var resource in config.AlternateViews
                                                 .SelectMany(v => v.LinkedResources)
-                                                .Concat(config.SelectMany(m => m.LinkedResources)))
+                                                .Concat(config.LinkedResources))
                 {
                     resourceNames.Add(resource.ContentId);
                     // The HashSet would ignore duplicates anyway; null links are skipped because

@@ -42,9 +42,22 @@ namespace Converters.MicrosoftOffice2010
 
         public void Dispose()
         {
-            CommonQuitApp();
-            mutex.Close();
+            // Quits under the mutex, waiting for a running conversion or tick as long as a
+            // conversion waits; the timer is disposed before the mutex is closed.
+            bool locked = mutex.WaitOne(conversionMaxWaitTime, false);
+            try
+            {
+                CommonQuitApp();
+            }
+            finally
+            {
+                if (locked)
+                {
+                    mutex.ReleaseMutex();
+                }
+            }
             lifeTimer.Dispose();
+            mutex.Close();
         }
 
         public bool ConvertFileToPdf(string inputFile, string outputFile)

@@ -112,6 +112,7 @@ namespace DownloadedEmailSource
 				logger.Trace($"MailDownloader process [{processId}] ended.");
 				// The process is cleared only after a successful check or kill. If an error
 				// occurs, it is kept and tried again on the next call.
+				process.Dispose();
 				process = null;
 			}
 			catch (Exception e)

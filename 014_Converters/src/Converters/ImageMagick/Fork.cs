@@ -25,7 +25,9 @@ namespace Converters.ImageMagick
             process = new Process { StartInfo = { FileName = processExeName } };
             process.Start();
             process.WaitForExit();
-            return process.ExitCode;
+            var exitCode = process.ExitCode;
+            process.Dispose();
+            return exitCode;
         }
 
         public int Run(params string[] args)
@@ -52,7 +54,7 @@ namespace Converters.ImageMagick
                     case 0x2: //// The system cannot find the path specified.
                         throw new FileNotFoundException(message, ex);
                     case 0x5: //// Access is denied.
-                        throw new UnauthorizedAccessException(message, ex);
+                        throw new IOException(message, ex);
                     default:
                         throw new IOException(message, ex);
                 }
@@ -67,7 +69,9 @@ namespace Converters.ImageMagick
                 }
             }
 
-            return process.ExitCode;
+            var exitCode = process.ExitCode;
+            process.Dispose();
+            return exitCode;
         }
 
         public void Terminate()

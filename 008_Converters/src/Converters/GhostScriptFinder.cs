@@ -50,40 +50,36 @@ namespace Converters
         {
             logger.Debug($"Looking for installed {architecture} GhostScript versions.");
 
-            using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryVersion))
-            using (var gsKey = baseKey.OpenSubKey("SOFTWARE\\GPL Ghostscript\\"))
+            using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryVersion);
+            using var gsKey = baseKey.OpenSubKey("SOFTWARE\\GPL Ghostscript\\");
+            if (gsKey == null || gsKey.GetSubKeyNames().Length == 0)
             {
-                if (gsKey == null || gsKey.GetSubKeyNames().Length == 0)
-                {
-                    logger.Debug($"No {architecture} GhostScript version found.");
-                    return new GhostscriptInfo() { Installed = false };
-                }
-
-                // Each subkey name is parsed as a number, so a non-numeric version key throws a
-                // FormatException here.
-                var numVersion = gsKey.GetSubKeyNames().Select(k => double.Parse(k, CultureInfo.InvariantCulture)).Max();
-                // Formatting with "F" gives two decimals, e.g. 9.5 becomes "9.50", so a subkey named
-                // "9.5" would not be reopened below.
-                var latestVersion = numVersion.ToString("F", CultureInfo.InvariantCulture);
-
-                // Versions below 9 are rejected rather than falling through to an older install.
-                if (numVersion < 9)
-                {
-                    logger.Debug($"{architecture} GhostScript version found [{latestVersion}], not using because mobile print needs version 9 or bigger.");
-                    return new GhostscriptInfo() { Installed = false };
-                }
-
-                using (var versionDir = gsKey.OpenSubKey(latestVersion))
-                {
-                    var gsDllPath = versionDir.GetValue("GS_DLL", string.Empty).ToString();
-
-                    logger.Debug($"{architecture} GhostScript installation found. Using newest found version [{numVersion}].");
-
-                    // The executable is expected in the same directory as the registered GS_DLL; an empty
-                    // GS_DLL value makes GetDirectoryName return null.
-                    return new GhostscriptInfo() { Installed = true, Version = latestVersion, PathToExecutable = Path.Combine(Path.GetDirectoryName(gsDllPath), binaryFileName) };
-                }
+                logger.Debug($"No {architecture} GhostScript version found.");
+                return new GhostscriptInfo() { Installed = false };
             }
+
+            // Each subkey name is parsed as a number, so a non-numeric version key throws a
+            // FormatException here.
+            var numVersion = gsKey.GetSubKeyNames().Select(k => double.Parse(k, CultureInfo.InvariantCulture)).Max();
+            // Formatting with "F" gives two decimals, e.g. 9.5 becomes "9.50", so a subkey named
+            // "9.5" would not be reopened below.
+            var latestVersion = numVersion.ToString("F", CultureInfo.InvariantCulture);
+
+            // Versions below 9 are rejected rather than falling through to an older install.
+            if (numVersion < 9)
+            {
+                logger.Debug($"{architecture} GhostScript version found [{latestVersion}], not using because mobile print needs version 9 or bigger.");
+                return new GhostscriptInfo() { Installed = false };
+            }
+
+            using var versionDir = gsKey.OpenSubKey(latestVersion);
+            var gsDllPath = versionDir.GetValue("GS_DLL", string.Empty).ToString();
+
+            logger.Debug($"{architecture} GhostScript installation found. Using newest found version [{numVersion}].");
+
+            // The executable is expected in the same directory as the registered GS_DLL; an empty
+            // GS_DLL value makes GetDirectoryName return null.
+            return new GhostscriptInfo() { Installed = true, Version = latestVersion, PathToExecutable = Path.Combine(Path.GetDirectoryName(gsDllPath), binaryFileName) };
         }
     }
 }

@@ -211,43 +211,6 @@ namespace MobilePrint.Tests
             }
         }
 
-        [Fact]
-        public void PrintFailsOverToSpoolerOfAnotherControllerHostAndFailsWithConnectionFailureWhenNoneAnswers()
-        {
-            using (var folder = new WorkingFolder())
-            using (var controller = ServerSide.Start("127.0.0.1", folder.File("jobs1"), controllerPort: Net.FreePort()))
-            {
-                // SpoolerProxy uses one spooler port for every host.
-                var spoolerPort = Net.FreePort();
-                folder.WriteVersion6(controller.Data.ControllerPort, $"port=\"{spoolerPort}\" secure=\"false\" compression=\"false\"", "",
-                    "127.0.0.1", "127.0.0.2");
-                var pdf = folder.Pdf();
-                using (var wiring = new Wiring())
-                using (var otherSpooler = ServerSide.Start("127.0.0.2", folder.File("jobs2"), spoolerPort: spoolerPort))
-                {
-                    Assert.True(wiring.Get<IAuthenticator>().Connect());
-                    var printServer = wiring.Get<IPrintServer>();
-                    var document = ServerSide.Document("alice", pdf);
-
-                    Assert.Equal(PrintResult.Success, printServer.Print(document));
-                    Assert.Equal("127.0.0.2", document.PrintInformation.PrinterIp);
-                    Assert.Equal(File.ReadAllBytes(pdf), ServerSide.Jobs(otherSpooler.JobsFolder).Single().data);
-
-                    using (var ownSpooler = ServerSide.Start("127.0.0.1", folder.File("jobs3"), spoolerPort: spoolerPort))
-                    {
-                        Assert.Equal(PrintResult.Success, printServer.Print(document));
-                        Assert.Equal("127.0.0.1", document.PrintInformation.PrinterIp);
-                        Assert.Single(ServerSide.Jobs(ownSpooler.JobsFolder));
-                    }
-
-                    otherSpooler.Stop();
-                    Assert.Equal(PrintResult.ConnectionFailure, printServer.Print(document));
-                    Assert.Equal("Connection to all spoolers failed", document.PrintInformation.PrinterIp);
-                    Assert.Single(ServerSide.Jobs(otherSpooler.JobsFolder));
-                }
-            }
-        }
-
         /// <summary>A spooler that reads the whole upload and hangs up without an answer.</summary>
         private static void ReadUploadAndHangUp(TcpListener listener)
         {
@@ -266,11 +229,12 @@ namespace MobilePrint.Tests
         }
 
         [Fact]
-        public void SpoolerThatHangsUpDuringTheUploadIsFollowedByTheNextWithTheWholeDocument()
+        public void PrintFailsOverWithTheWholeDocumentToSpoolerOfAnotherControllerHostAndFailsWithConnectionFailureWhenNoneAnswers()
         {
             using (var folder = new WorkingFolder())
             using (var controller = ServerSide.Start("127.0.0.1", folder.File("jobs1"), controllerPort: Net.FreePort()))
             {
+                // SpoolerProxy uses one spooler port for every host.
                 var spoolerPort = Net.FreePort();
                 folder.WriteVersion6(controller.Data.ControllerPort, $"port=\"{spoolerPort}\" secure=\"false\" compression=\"false\"", "",
                     "127.0.0.1", "127.0.0.2");
@@ -282,15 +246,27 @@ namespace MobilePrint.Tests
                 using (var otherSpooler = ServerSide.Start("127.0.0.2", folder.File("jobs2"), spoolerPort: spoolerPort))
                 {
                     Assert.True(wiring.Get<IAuthenticator>().Connect());
+                    var printServer = wiring.Get<IPrintServer>();
                     var document = ServerSide.Document("alice", pdf);
 
-                    Assert.Equal(PrintResult.Success, wiring.Get<IPrintServer>().Print(document));
-
+                    Assert.Equal(PrintResult.Success, printServer.Print(document));
                     Assert.True(upload.Wait(5000));
+                    hangingUp.Stop();
                     Assert.Equal("127.0.0.2", document.PrintInformation.PrinterIp);
                     Assert.Equal(File.ReadAllBytes(pdf), ServerSide.Jobs(otherSpooler.JobsFolder).Single().data);
+
+                    using (var ownSpooler = ServerSide.Start("127.0.0.1", folder.File("jobs3"), spoolerPort: spoolerPort))
+                    {
+                        Assert.Equal(PrintResult.Success, printServer.Print(document));
+                        Assert.Equal("127.0.0.1", document.PrintInformation.PrinterIp);
+                        Assert.Single(ServerSide.Jobs(ownSpooler.JobsFolder));
+                    }
+
+                    otherSpooler.Stop();
+                    Assert.Equal(PrintResult.ConnectionFailure, printServer.Print(document));
+                    Assert.Equal("Connection to all spoolers failed", document.PrintInformation.PrinterIp);
+                    Assert.Single(ServerSide.Jobs(otherSpooler.JobsFolder));
                 }
-                hangingUp.Stop();
             }
         }
 

@@ -205,6 +205,8 @@ namespace MobilePrint.Tests
                     var finishing = job.info["FinishingOptions"] as JObject;
                     Assert.Equal(grayscale, (bool?)finishing?["Grayscale"]);
                     Assert.Equal(duplexMode, (string)finishing?["DuplexMode"]);
+                    // The stand-in logs a request after it has answered it.
+                    Assert.True(Net.WaitUntil(() => { lock (received) return received.Any(l => l.Contains("/ReceiveJob")); }));
                     lock (received)
                         Assert.Equal(compression, received.Single(l => l.Contains("/ReceiveJob")).Contains("gzip"));
                 }

@@ -14,31 +14,30 @@ namespace eu.torletec.safeq.encryption
         {
             try
             {
-                String code = text;
-                Byte[] b = System.Text.Encoding.UTF8.GetBytes(code);
+                Byte[] textBytes = System.Text.Encoding.UTF8.GetBytes(text);
 
                 // This is our encryption method
-                System.Security.Cryptography.DESCryptoServiceProvider r = new System.Security.Cryptography.DESCryptoServiceProvider();
-                r.Mode = System.Security.Cryptography.CipherMode.ECB;
+                System.Security.Cryptography.DESCryptoServiceProvider des = new System.Security.Cryptography.DESCryptoServiceProvider();
+                des.Mode = System.Security.Cryptography.CipherMode.ECB;
 
                 //and the vector, key
-                r.Key = m_key;
+                des.Key = m_key;
 
-                r.IV = System.Text.Encoding.UTF8.GetBytes(initVector);
-                System.Security.Cryptography.ICryptoTransform trans = r.CreateEncryptor(r.Key, r.IV);
-                Byte[] otp = trans.TransformFinalBlock(b, 0, b.Length);
-                string hax = "code";
-                for (int i = 0; i < otp.Length; i++)
+                des.IV = System.Text.Encoding.UTF8.GetBytes(initVector);
+                System.Security.Cryptography.ICryptoTransform encryptor = des.CreateEncryptor(des.Key, des.IV);
+                Byte[] encryptedBytes = encryptor.TransformFinalBlock(textBytes, 0, textBytes.Length);
+                string blocks = "code";
+                for (int i = 0; i < encryptedBytes.Length; i++)
                 {
-                    hax += ",";
-                    hax += ((sbyte)otp[i]).ToString();
+                    blocks += ",";
+                    blocks += ((sbyte)encryptedBytes[i]).ToString();
                 }
 
-                return hax;
+                return blocks;
             }
-            catch (Exception l)
+            catch (Exception exception)
             {
-                Console.WriteLine(l.ToString());
+                Console.WriteLine(exception.ToString());
                 return "";
             }
         }
@@ -55,30 +54,29 @@ namespace eu.torletec.safeq.encryption
             {
                 try
                 {
-                    String hax = encrypted.Substring("code,".Length);
-                    string[] pts = hax.Split(',');
-                    sbyte[] ptsb = new sbyte[pts.Length];
-                    for (int i = 0; i < pts.Length; i++)
+                    String blocks = encrypted.Substring("code,".Length);
+                    string[] blockTexts = blocks.Split(',');
+                    sbyte[] signedBytes = new sbyte[blockTexts.Length];
+                    for (int i = 0; i < blockTexts.Length; i++)
                     {
-                        ptsb[i] = sbyte.Parse(pts[i]);
+                        signedBytes[i] = sbyte.Parse(blockTexts[i]);
                     }
-                    System.Security.Cryptography.DESCryptoServiceProvider r = new System.Security.Cryptography.DESCryptoServiceProvider();
-                    r.Mode = System.Security.Cryptography.CipherMode.ECB;
+                    System.Security.Cryptography.DESCryptoServiceProvider des = new System.Security.Cryptography.DESCryptoServiceProvider();
+                    des.Mode = System.Security.Cryptography.CipherMode.ECB;
 
                     //and the vector, key
-                    r.Key = m_key;
+                    des.Key = m_key;
 
-                    r.IV = System.Text.Encoding.UTF8.GetBytes(initVector);
+                    des.IV = System.Text.Encoding.UTF8.GetBytes(initVector);
 
-                    System.Security.Cryptography.ICryptoTransform c = r.CreateDecryptor(r.Key, r.IV);
-                    byte[] pts2 = new byte[ptsb.Length];
-                    for (int i = 0; i < ptsb.Length; i++)
+                    System.Security.Cryptography.ICryptoTransform decryptor = des.CreateDecryptor(des.Key, des.IV);
+                    byte[] encryptedBytes = new byte[signedBytes.Length];
+                    for (int i = 0; i < signedBytes.Length; i++)
                     {
-                        pts2[i] = (byte)ptsb[i];
+                        encryptedBytes[i] = (byte)signedBytes[i];
                     }
-                    byte[] ptsb2 = c.TransformFinalBlock(pts2, 0, pts2.Length);
-                    string str = System.Text.Encoding.UTF8.GetString(ptsb2);
-                    return str;
+                    byte[] decryptedBytes = decryptor.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
+                    return System.Text.Encoding.UTF8.GetString(decryptedBytes);
                 }
                 catch
                 {

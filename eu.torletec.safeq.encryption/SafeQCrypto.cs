@@ -14,17 +14,17 @@ namespace eu.torletec.safeq.encryption
         {
             try
             {
-                Byte[] textBytes = System.Text.Encoding.UTF8.GetBytes(text);
+                Byte[] textBytes = Encoding.UTF8.GetBytes(text);
 
                 // This is our encryption method
-                System.Security.Cryptography.DESCryptoServiceProvider des = new System.Security.Cryptography.DESCryptoServiceProvider();
-                des.Mode = System.Security.Cryptography.CipherMode.ECB;
+                DESCryptoServiceProvider des = new DESCryptoServiceProvider();
+                des.Mode = CipherMode.ECB;
 
                 //and the vector, key
                 des.Key = m_key;
 
-                des.IV = System.Text.Encoding.UTF8.GetBytes(initVector);
-                System.Security.Cryptography.ICryptoTransform encryptor = des.CreateEncryptor(des.Key, des.IV);
+                des.IV = Encoding.UTF8.GetBytes(initVector);
+                ICryptoTransform encryptor = des.CreateEncryptor(des.Key, des.IV);
                 Byte[] encryptedBytes = encryptor.TransformFinalBlock(textBytes, 0, textBytes.Length);
                 string blocks = "code";
                 for (int i = 0; i < encryptedBytes.Length; i++)
@@ -61,22 +61,22 @@ namespace eu.torletec.safeq.encryption
                     {
                         signedBytes[i] = sbyte.Parse(blockTexts[i]);
                     }
-                    System.Security.Cryptography.DESCryptoServiceProvider des = new System.Security.Cryptography.DESCryptoServiceProvider();
-                    des.Mode = System.Security.Cryptography.CipherMode.ECB;
+                    DESCryptoServiceProvider des = new DESCryptoServiceProvider();
+                    des.Mode = CipherMode.ECB;
 
                     //and the vector, key
                     des.Key = m_key;
 
-                    des.IV = System.Text.Encoding.UTF8.GetBytes(initVector);
+                    des.IV = Encoding.UTF8.GetBytes(initVector);
 
-                    System.Security.Cryptography.ICryptoTransform decryptor = des.CreateDecryptor(des.Key, des.IV);
+                    ICryptoTransform decryptor = des.CreateDecryptor(des.Key, des.IV);
                     byte[] encryptedBytes = new byte[signedBytes.Length];
                     for (int i = 0; i < signedBytes.Length; i++)
                     {
                         encryptedBytes[i] = (byte)signedBytes[i];
                     }
                     byte[] decryptedBytes = decryptor.TransformFinalBlock(encryptedBytes, 0, encryptedBytes.Length);
-                    return System.Text.Encoding.UTF8.GetString(decryptedBytes);
+                    return Encoding.UTF8.GetString(decryptedBytes);
                 }
                 catch
                 {

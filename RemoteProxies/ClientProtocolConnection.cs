@@ -73,12 +73,12 @@ namespace RemoteProxies
                 {
                     sendStream.Write(buffer, 0, buffer.Length);
                 }
-                var sendBuject= sendStream.ToArray();
+                var sendBytes = sendStream.ToArray();
 
                 using (var connection = new TcpClient(PrintServerSettings.IpAddress, PrintServerSettings.Port))
                 using (var peer = connection.GetStream())
                 {
-                    peer.Write(sendBuject, 0, sendBuject.Length);
+                    peer.Write(sendBytes, 0, sendBytes.Length);
                 }
             }
         }
@@ -95,8 +95,8 @@ namespace RemoteProxies
                 {
                     sendStream.Write(buffer, 0, buffer.Length);
                 }
-                var sendBuject= sendStream.ToArray();
-                connection.Write(sendBuject, 0, sendBuject.Length);
+                var sendBytes = sendStream.ToArray();
+                connection.Write(sendBytes, 0, sendBytes.Length);
             }
         }
 
@@ -204,7 +204,7 @@ namespace RemoteProxies
                     var forCommand = sendAnonymousWithoutAuth ? new ClientProtocolCommand("For", document.Username) : null;
                     var titleCommand = new ClientProtocolCommand("Title", document.GetDocumentTitle(job.Prefix));
                     var queueCommand = new ClientProtocolCommand("LP", queueAndTag);
-                    var permexCommand = new ClientProtocolCommand("Finishing-Duplex", options.ForceDuplex ? "LongEdge" : "None");
+                    var duplexCommand = new ClientProtocolCommand("Finishing-Duplex", options.ForceDuplex ? "LongEdge" : "None");
                     var bwCommand = new ClientProtocolCommand("Finishing-BW", options.ForceBw ? "true" : "false");
                     var copiesCommand = new ClientProtocolCommand("Finishing-Copies", copies.ToString());
                     var lengthCommand = new ClientProtocolCommand("Data", documentSize.ToString());
@@ -218,7 +218,7 @@ namespace RemoteProxies
                         forCommand,
                         queueCommand,
                         titleCommand,
-                        permexCommand,
+                        duplexCommand,
                         bwCommand,
                         copiesCommand,
                         lengthCommand,
@@ -238,7 +238,7 @@ namespace RemoteProxies
                         logger.Warn($"[{loggerInfo}] The size of received job [{jobSizeRecieved}] is not the same as the size of the input file [{documentData.Length}].");
                     
                     // "For" is not logged, so the user name is not written to the debug log here.
-                    LogMessages(titleCommand, queueCommand, permexCommand, bwCommand, copiesCommand, lengthCommand, emptyDataCommand);
+                    LogMessages(titleCommand, queueCommand, duplexCommand, bwCommand, copiesCommand, lengthCommand, emptyDataCommand);
                 }
                 else
                 {

@@ -193,13 +193,13 @@ namespace RemoteProxies
                 
                 var documentSize = (long) documentData.Length;
 
-                var authResult = AuthenticateByMethodOnConnection(stream, document.Username, authenticationMethod);
-                var authenticated = GetResultFromResponse(authResult) == AuthenticationResult.Accepted;
+                var authResponse = AuthenticateByMethodOnConnection(stream, document.Username, authenticationMethod);
+                var authenticated = GetResultFromResponse(authResponse) == AuthenticationResult.Accepted;
                 // The job goes out if the user signed in, or if anonymous jobs are enabled. Only
                 // in the anonymous case is the owner named with "For".
-                var sendAnonymous = authenticated || job.EnableAnonymous;
+                var sendJob = authenticated || job.EnableAnonymous;
                 var sendAnonymousWithoutAuth = !authenticated && job.EnableAnonymous;
-                if (sendAnonymous)
+                if (sendJob)
                 {
                     var forCommand = sendAnonymousWithoutAuth ? new ClientProtocolCommand("For", document.Username) : null;
                     var titleCommand = new ClientProtocolCommand("Title", document.GetDocumentTitle(job.Prefix));

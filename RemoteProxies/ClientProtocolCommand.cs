@@ -15,9 +15,9 @@ namespace RemoteProxies
 
         private readonly Encoding defaultEncoding = Encoding.UTF8;
 
-        public ClientProtocolCommand(string comm, string par)
+        public ClientProtocolCommand(string command, string parameter)
         {
-            original = $"%%%SafeQ-{SingleLine(comm)}:{SingleLine(par)}\n";
+            original = $"%%%SafeQ-{SingleLine(command)}:{SingleLine(parameter)}\n";
             encoded = defaultEncoding.GetBytes(original);
         }
 

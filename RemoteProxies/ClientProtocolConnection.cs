@@ -350,9 +350,9 @@ namespace RemoteProxies
             return Encoding.UTF8.GetString(result.ToArray());
         }
 
-        private static byte[] SqCommand(string comm, string par)
+        private static byte[] SqCommand(string command, string parameter)
         {
-            return new ClientProtocolCommand(comm, par);
+            return new ClientProtocolCommand(command, parameter);
         }
 
         /// <summary>

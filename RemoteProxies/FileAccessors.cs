@@ -4,7 +4,7 @@ namespace RemoteProxies
 {
     interface IFileSystemWrapper
     {
-        Stream OpenFile(string documentFullFileName, FileMode open, FileAccess read);
+        Stream OpenFile(string documentFullFileName, FileMode mode, FileAccess access);
     }
 
     /// <summary>
@@ -12,6 +12,6 @@ namespace RemoteProxies
     /// </summary>
     interface IFileAccessor
     {
-        bool TryOpenFile(string documentFullFileName, FileMode open, FileAccess read, out Stream fileStream);
+        bool TryOpenFile(string documentFullFileName, FileMode mode, FileAccess access, out Stream fileStream);
     }
 }

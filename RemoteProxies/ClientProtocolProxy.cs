@@ -86,11 +86,11 @@ namespace RemoteProxies
             }
         }
 
-        private void ConnectionCheck(object o)
+        private void ConnectionCheck(object waitHandle)
         {
             if (!IsConnected) return;
             
-            ((ManualResetEvent) o).Set();
+            ((ManualResetEvent) waitHandle).Set();
         }
 
         public AuthenticationResult Authenticate(DocumentToPrint document)

@@ -18,8 +18,7 @@ namespace RemoteProxies
 
         public RestProxy(MpsConfiguration configuration)
         {
-            var newConnections = configuration.PrintServers.Select(ps => new RestConnection(ps.IpAddress, ps.WebPort, ps.Secure));
-            connections = newConnections.ToList();
+            connections = configuration.PrintServers.Select(ps => new RestConnection(ps.IpAddress, ps.WebPort, ps.Secure)).ToList();
         }
 
         public Dictionary<string, string> GetConfiguration()

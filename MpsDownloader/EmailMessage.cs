@@ -70,9 +70,9 @@ namespace MpsDownloader
 
             // This is the group size given to every attachment. Example: 2 saved attachments plus
             // a saved body gives 3.
-            var attIdFrom = extractedAttachmentsCount + (messageBodySaved ? 1 : 0);
+            var extractedDocumentsCount = extractedAttachmentsCount + (messageBodySaved ? 1 : 0);
 
-            ExtractAttachments(attIdFrom);
+            ExtractAttachments(extractedDocumentsCount);
         }
 
         private async Task<bool> ExtractBody(int extractedAttachmentsCount)

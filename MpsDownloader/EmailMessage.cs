@@ -118,7 +118,7 @@ namespace MpsDownloader
         private Document GetDocument(string name, string extension, string uniqueFileNamePrefix, string documentId)
         {
             // Remove chars that are prohibited in file name and limit file name length to maximum allowed by Aspose
-            var fixedName = Contracts.ValidationExtensions.GetValidFileName(name);
+            var fixedName = ValidationExtensions.GetValidFileName(name);
             // Example: GUID prefix 36, "-Att0-" 6, ".pdf" 4, a 30-character DocumentPath, folder
             // 16 and separator 1. That leaves 259-36-6-4-30-16-1 = 166 characters for the name.
             var maxFileNameLength = asposeMaxFullFileNameLength - uniqueFileNamePrefix.Length - documentId.Length - extension.Length

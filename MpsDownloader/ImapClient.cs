@@ -34,7 +34,7 @@ namespace MpsDownloader
             client.SupportedEncryption = options.securityProtocols;
         }
 
-        public override System.Collections.Generic.IEnumerable<string> ListMessageHeaders()
+        public override IEnumerable<string> ListMessageHeaders()
         {
             return client.ListMessages(options.MaxEmailsPerBatch).Select(message => message.UniqueId);
         }

@@ -41,8 +41,7 @@ namespace MpsDownloader
 
         public override EmailMessage Fetch(string id)
         {
-            var message = new AsposeEmailMessage(id, client.FetchMessage(id), options);
-            return message;
+            return new AsposeEmailMessage(id, client.FetchMessage(id), options);
         }
 
         public override void Delete(string id)

@@ -61,9 +61,8 @@ namespace MpsDownloader
 
 		private IEnumerable<string> GetIngoredAttachments(string comaSeparatedAttachments)
 		{
-			string[] split = comaSeparatedAttachments.Split(',');
 			// The Select is lazy, so the trim runs again each time the result is enumerated.
-			return split.Select(x => x.Trim());
+			return comaSeparatedAttachments.Split(',').Select(x => x.Trim());
 		}
 
 		private static string GetPassword(string password) => !password.IsEncrypted() ? password : password.Decrypt();

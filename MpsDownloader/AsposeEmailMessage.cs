@@ -48,9 +48,9 @@ namespace MpsDownloader
         protected override async Task SaveTextBody(string path)
         {
             // Writes in the message's own encoding and falls back to UTF-8 when it has none.
-            using (var fs = new StreamWriter(File.Create(path), message.BodyEncoding ?? Encoding.UTF8))
+            using (var writer = new StreamWriter(File.Create(path), message.BodyEncoding ?? Encoding.UTF8))
             {
-                await fs.WriteAsync(message.Body).ConfigureAwait(false);
+                await writer.WriteAsync(message.Body).ConfigureAwait(false);
             }
         }
     }

@@ -39,10 +39,10 @@ namespace MpsDownloader
 
         protected override async Task SaveTextBody(string path)
         {
-            using (var fs = new StreamWriter(File.Create(path), BodyEncoding != null ? Encoding.GetEncoding(BodyEncoding) : Encoding.UTF8))
+            using (var writer = new StreamWriter(File.Create(path), BodyEncoding != null ? Encoding.GetEncoding(BodyEncoding) : Encoding.UTF8))
             {
                 // Written in the encoding that BodyEncoding names, which the metadata records.
-                await fs.WriteAsync(message.Body.Text).ConfigureAwait(false);
+                await writer.WriteAsync(message.Body.Text).ConfigureAwait(false);
             }
         }
 

@@ -34,15 +34,14 @@ namespace MpsDownloader
             client.SupportedEncryption = options.securityProtocols;
         }
 
-        public override System.Collections.Generic.IEnumerable<string> ListMessageHeaders()
+        public override IEnumerable<string> ListMessageHeaders()
         {
             return client.ListMessages(options.MaxEmailsPerBatch).Select(message => message.UniqueId);
         }
 
         public override EmailMessage Fetch(string id)
         {
-            var message = new AsposeEmailMessage(id, client.FetchMessage(id), options);
-            return message;
+            return new AsposeEmailMessage(id, client.FetchMessage(id), options);
         }
 
         public override void Delete(string id)

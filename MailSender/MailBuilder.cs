@@ -56,7 +56,7 @@ namespace MailSender {
         /// </summary>
         public NotificationMail GetJobProcessingNotification(List<DocumentToPrint> documentsForMail) {
             var header = htmlHeader + configuration.EmailMessage.MailHeader + htmlDoubleLine;
-            var footer = htmlDoubleLine + configuration.EmailMessage.MailFooter + "<br/><br/></body> </html>";
+            var footer = htmlDoubleLine + configuration.EmailMessage.MailFooter + htmlDoubleLine + htmlFooter;
 
             var mailBody = header + GetMailBody(documentsForMail) + footer;
             // The placeholder may appear in any configured text of header, body or footer, so the

@@ -39,15 +39,15 @@ namespace MailSender {
         /// sending.
         /// </summary>
         public NotificationMail GetStartupNotification() {
-            string htmlTemplate =
+            string mailBody =
                 $"<html><body><p> Mobile Print Server hostname: {Dns.GetHostEntry("127.0.0.1").HostName}</p>" +
                 $"<p> Time: {DateTime.Now}</p>";
             string endText =
                 $"<p>{notificationMessageOption}</p>" +
                 $"<p>{configuration.EmailMessage.MailFooter}{htmlNewLine}</p></body></html>";
 
-            htmlTemplate += endText;
-            return new NotificationMail(configuration.Notification.Admin, configuration.EmailMessage.AdminMailSubject, htmlTemplate);
+            mailBody += endText;
+            return new NotificationMail(configuration.Notification.Admin, configuration.EmailMessage.AdminMailSubject, mailBody);
         }
 
         /// <summary>

@@ -23,9 +23,9 @@ namespace MailSender {
         /// Runs once per asynchronous send; disposes the client, since each send gets its own
         /// client.
         /// </summary>
-        public void SendingCompletedCallback(object o, AsyncCompletedEventArgs e) {
+        public void SendingCompletedCallback(object sender, AsyncCompletedEventArgs e) {
             var recipient = (string)e.UserState;
-            ((SmtpClient)o).Dispose();
+            ((SmtpClient)sender).Dispose();
 
             // A cancelled send is logged here and may be logged again below if an error is also
             // set.

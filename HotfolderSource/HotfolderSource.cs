@@ -23,7 +23,7 @@ namespace HotfolderSource
 
         private DirectoryInfo hotfolder;
         private string hotfolderPath;
-        private readonly Configuration.FolderSourceSettings folderSettings;
+        private readonly FolderSourceSettings folderSettings;
         private DirectoryInfo mutualExclusionSubfolder;
         private const string mutualExclusionDirectoryName = "MutualExclusion";
         private readonly string spoolPath;

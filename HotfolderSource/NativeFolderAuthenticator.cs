@@ -54,27 +54,27 @@ namespace HotfolderSource
 
         public void ConnectToRemote(string remoteUnc, string username, string password)
         {
-            var nr = new NetResource
+            var netResource = new NetResource
             {
                 dwType = resourceTypeDisk,
                 lpRemoteName = remoteUnc
             };
 
-            var ret = WNetUseConnection(IntPtr.Zero, nr, password, username, 0, null, null, null);
+            var result = WNetUseConnection(IntPtr.Zero, netResource, password, username, 0, null, null, null);
             // Missing directories get a readable message instead of the system text for the code.
-            if (ret == directoryNotFound)
+            if (result == directoryNotFound)
                 throw new Win32Exception(directoryNotFoundMessage);
             
-            if (ret != connectOk && ret != connectionAlreadyOpen)
-                throw new Win32Exception(ret);
+            if (result != connectOk && result != connectionAlreadyOpen)
+                throw new Win32Exception(result);
         }
         public void DisconnectRemote(string remoteUnc)
         {
             // Also removes the remembered connection from the user profile, and does not force it
             // if files are open.
-            var ret = WNetCancelConnection2(remoteUnc, connectUpdateProfile, false);
-            if (ret != connectOk)
-                throw new Win32Exception(ret);
+            var result = WNetCancelConnection2(remoteUnc, connectUpdateProfile, false);
+            if (result != connectOk)
+                throw new Win32Exception(result);
         }
     }
 }

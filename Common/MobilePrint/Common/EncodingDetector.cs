@@ -25,22 +25,22 @@ namespace MobilePrint.Common
             // closed on every return path.
             using (var fs = File.OpenRead(file))
             {
-                var cdet = new CharsetDetector();
-                cdet.Feed(fs);
-                cdet.DataEnd();
+                var detector = new CharsetDetector();
+                detector.Feed(fs);
+                detector.DataEnd();
                 // Only a charset reported with confidence above 0.8 is trusted; weaker or absent
                 // guesses fall through to the configured default.
-                if (cdet.Charset != null && cdet.Confidence > 0.8)
+                if (detector.Charset != null && detector.Confidence > 0.8)
                 {
                     try
                     {
                         // Throws ArgumentException when the detector's name matches no known or
                         // registered encoding.
-                        return Encoding.GetEncoding(cdet.Charset);
+                        return Encoding.GetEncoding(detector.Charset);
                     }
                     catch (ArgumentException ex)
                     {
-                        logger.Debug(ex, "Encoding detected, but has problematic name: {0}.", cdet.Charset);
+                        logger.Debug(ex, "Encoding detected, but has problematic name: {0}.", detector.Charset);
                         return configuration.DefaultEncoding;
                     }
                 }

@@ -51,12 +51,12 @@ namespace Contracts
 
         public DocumentToPrint(string username, string fullFileName, Metadata metadata,
             ConversionResult result = ConversionResult.Unknown,
-            string lastErr = "", DocumentToPrint originalDocument = null, DocumentSourceType source = DocumentSourceType.Unknown)
+            string lastErrorMessage = "", DocumentToPrint originalDocument = null, DocumentSourceType source = DocumentSourceType.Unknown)
         {
             FullFileName = fullFileName;
             Username = username;
             ConversionResult = result;
-            LastErrorMessage = lastErr;
+            LastErrorMessage = lastErrorMessage;
             OriginalDocument = originalDocument;
             Metadata = metadata;
             // A derived document always keeps the source of the document it came from, and the

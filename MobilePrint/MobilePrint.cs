@@ -37,7 +37,7 @@ namespace MobilePrint
     private readonly IPrintServer printServer;
 
     private readonly IAsposeLicense asposeLicense;
-    private readonly Contracts.IMailSender mailSender;
+    private readonly IMailSender mailSender;
     /// <summary>
     /// Caches authentication per multi-document group so only the first document asks the server.
     /// Accessed without locking, so documents must arrive one at a time.
@@ -54,7 +54,7 @@ namespace MobilePrint
       IAuthenticator authenticator,
       IPrintServer printServer,
       IAsposeLicense asposeLicense,
-      Contracts.IMailSender mailSender)
+      IMailSender mailSender)
     {
       this.mailSender = mailSender;
       this.hostControl = hostControl;

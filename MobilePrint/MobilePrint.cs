@@ -259,14 +259,14 @@ namespace MobilePrint
       }
     }
 
-    private void ConnectionRecovery(object o)
+    private void ConnectionRecovery(object state)
     {
       // When the print server and authenticator are the same object, one check covers both.
       bool connected = authenticator.IsConnected && (ReferenceEquals(printServer, authenticator) || printServer.IsConnected);
       if (!connected)
         return;
 
-      var manualResetEvent = (ManualResetEvent)o;
+      var manualResetEvent = (ManualResetEvent)state;
       manualResetEvent.Set();
     }
 

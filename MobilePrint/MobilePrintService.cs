@@ -43,8 +43,7 @@ namespace MobilePrint
 
             Container = new WindsorContainer();
 
-            var additionalEncodingsProvider = new AdditionalEncodingProvider();
-            Encoding.RegisterProvider(additionalEncodingsProvider);
+            Encoding.RegisterProvider(new AdditionalEncodingProvider());
 
             // Short-circuit order matters: the spool path and stop timeout come from the local
             // configuration loaded first.

@@ -96,14 +96,14 @@ namespace MobilePrint
         {
             bool hasMailTo = !String.IsNullOrEmpty(document.Metadata.Email);
             bool isFailedDocument = document.Status != JobStatus.Processed;
-            bool isMailSent = document.Source == DocumentSourceType.Email;
+            bool isSubmittedByEmail = document.Source == DocumentSourceType.Email;
             bool sendNotificationSuccess = configuration.MailUserSuccess;
             bool sendNotificationFailure = configuration.MailUserFailure;
 
             // Failure mail goes to any address given; success mail only to jobs submitted by mail.
             bool send = isFailedDocument
                 ? hasMailTo && sendNotificationFailure
-                : hasMailTo && isMailSent && sendNotificationSuccess;
+                : hasMailTo && isSubmittedByEmail && sendNotificationSuccess;
 
             return send;
         }

@@ -37,7 +37,7 @@ namespace MobilePrint
     private readonly IPrintServer printServer;
 
     private readonly IAsposeLicense asposeLicense;
-    private readonly Contracts.IMailSender mailSender;
+    private readonly IMailSender mailSender;
     /// <summary>
     /// Caches authentication per multi-document group so only the first document asks the server.
     /// Accessed without locking, so documents must arrive one at a time.
@@ -54,7 +54,7 @@ namespace MobilePrint
       IAuthenticator authenticator,
       IPrintServer printServer,
       IAsposeLicense asposeLicense,
-      Contracts.IMailSender mailSender)
+      IMailSender mailSender)
     {
       this.mailSender = mailSender;
       this.hostControl = hostControl;
@@ -259,14 +259,14 @@ namespace MobilePrint
       }
     }
 
-    private void ConnectionRecovery(object o)
+    private void ConnectionRecovery(object state)
     {
       // When the print server and authenticator are the same object, one check covers both.
       bool connected = authenticator.IsConnected && (ReferenceEquals(printServer, authenticator) || printServer.IsConnected);
       if (!connected)
         return;
 
-      var manualResetEvent = (ManualResetEvent)o;
+      var manualResetEvent = (ManualResetEvent)state;
       manualResetEvent.Set();
     }
 

@@ -28,13 +28,13 @@ namespace Configuration
         /// </summary>
         public string SourceId => string.Format("{0}-{1}", Host, UserName);
 
-        public EmailSourceSettings(EmailSourceTypes type, string host, string domain, string userName, string passsword, int? port, EmailSecure? secure, bool? implicitSecurityMode, HashSet<string> ignoreList, bool? ignoreCertificateChainErrors, int? networkOperationTimeout, int? maxEmailsPerBatch)
+        public EmailSourceSettings(EmailSourceTypes type, string host, string domain, string userName, string password, int? port, EmailSecure? secure, bool? implicitSecurityMode, HashSet<string> ignoreList, bool? ignoreCertificateChainErrors, int? networkOperationTimeout, int? maxEmailsPerBatch)
         {
             Type = type;
             Host = host;
             Domain = domain;
             UserName = userName;
-            Password = passsword;
+            Password = password;
             // With no ignore list, mail from the source account itself is ignored.
             IgnoreList = ignoreList ?? new HashSet<string> { userName };
             // Port 995 default for POP3, 993 for the other types, including Exchange, where it is unused.

@@ -117,9 +117,9 @@ namespace Configuration
 
             if (configuration.PrintServers != null && configuration.PrintServers.Any())
             {
-                foreach (var ps in configuration.PrintServers)
+                foreach (var printServer in configuration.PrintServers)
                 {
-                    logger.Info("Configuration - Print server settings: ipAddress [{0}], port [{1}], webPort [{2}]", ps.IpAddress, ps.Port, ps.WebPort);
+                    logger.Info("Configuration - Print server settings: ipAddress [{0}], port [{1}], webPort [{2}]", printServer.IpAddress, printServer.Port, printServer.WebPort);
                 }
             }
             else
@@ -129,11 +129,11 @@ namespace Configuration
 
             if (configuration.FolderSources != null && configuration.FolderSources.Any())
             {
-                foreach (var fs in configuration.FolderSources)
+                foreach (var folderSource in configuration.FolderSources)
                 {
                     // Folder sources log host, path and user name only; the password property is
                     // never read here, so it is not decrypted for logging.
-                    logger.Info("Configuration - Folder source settings: host [{0}], path [{1}], userName [{2}]", fs.Host, fs.Path, fs.UserName);
+                    logger.Info("Configuration - Folder source settings: host [{0}], path [{1}], userName [{2}]", folderSource.Host, folderSource.Path, folderSource.UserName);
                 }
             }
             else
@@ -143,11 +143,11 @@ namespace Configuration
 
             if (configuration.EmailSources != null && configuration.EmailSources.Any())
             {
-                foreach (var es in configuration.EmailSources)
+                foreach (var emailSource in configuration.EmailSources)
                 {
                     // Email sources log no password either; Type, Port, Secure and
                     // ImplicitSecurityMode are nullable and show as empty when unset.
-                    logger.Info("Configuration - Email source settings: type[{0}], host [{1}], port [{2}], userName [{3}], secure [{4}], implicitSecurityMode [{5}]", es.Type, es.Host, es.Port, es.UserName, es.Secure, es.ImplicitSecurityMode);
+                    logger.Info("Configuration - Email source settings: type[{0}], host [{1}], port [{2}], userName [{3}], secure [{4}], implicitSecurityMode [{5}]", emailSource.Type, emailSource.Host, emailSource.Port, emailSource.UserName, emailSource.Secure, emailSource.ImplicitSecurityMode);
                 }
             }
             else

@@ -26,7 +26,7 @@ namespace Configuration
 
             if (!existingSecurityProtocols.Any())
             {
-                protocol = SecurityProtocolsHelper.Default;
+                protocol = Default;
                 logger.Warn($"Security protocols value [{value}] not match any of security protocols, using [{protocol}].");
                 return protocol;
             }

@@ -297,9 +297,8 @@ namespace Configuration
             var fullPath = System.IO.Path.GetFullPath(configPath);
             logger.Info($"Loading configuration from file [{fullPath}].");
 
-            System.Configuration.Configuration configuration;
             var fileMap = new ExeConfigurationFileMap { ExeConfigFilename = fullPath };
-            configuration = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
+            var configuration = ConfigurationManager.OpenMappedExeConfiguration(fileMap, ConfigurationUserLevel.None);
 
             // Returns null if the file has no "mps" section or it is of another type; the
             // constructor then fails on first use.

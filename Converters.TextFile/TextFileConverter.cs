@@ -33,7 +33,7 @@ namespace Converters.TextFile
 
             using (var fileStream = new FileStream(targetDocumentName, FileMode.Create, FileAccess.ReadWrite))
             {
-                var textDocument = new iTextSharp.text.Document();
+                var textDocument = new Document();
                 PdfWriter.GetInstance(textDocument, fileStream);
                 textDocument.Open();
 

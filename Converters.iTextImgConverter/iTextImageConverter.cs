@@ -30,7 +30,7 @@ namespace Converters.iTextImgConverter
             {
                 try
                 {
-                    var pdfDocument = new iTextSharp.text.Document();
+                    var pdfDocument = new Document();
                     var writer = PdfWriter.GetInstance(pdfDocument, outputStream);
 
                     pdfDocument.Open();                      // Open Document to write

@@ -40,21 +40,21 @@ namespace Converters.iTextImgConverter
                     Image img = Image.GetInstance(document.FullFileName);
                     // Margin is subtracted once per axis, so it is shared across both sides of the
                     // page.
-                    var xscale = pdfDocument.PageSize.Width - documentMargin;
-                    var yscale = pdfDocument.PageSize.Height - documentMargin;
+                    var maxWidth = pdfDocument.PageSize.Width - documentMargin;
+                    var maxHeight = pdfDocument.PageSize.Height - documentMargin;
                     // Smaller images are left at their own size and never enlarged.
-                    if (img.Width > xscale || img.Height > yscale)
+                    if (img.Width > maxWidth || img.Height > maxHeight)
                     {
-                        img.ScaleToFit(xscale, yscale);
+                        img.ScaleToFit(maxWidth, maxHeight);
                     }
 
                     pdfDocument.Add(img);
                     pdfDocument.Close();
                     return "";
                 }
-                catch (Exception x)
+                catch (Exception ex)
                 {
-                    return String.Format("Could not convert file {0} to pdf, exception was {1}", document.FullFileName, x);
+                    return String.Format("Could not convert file {0} to pdf, exception was {1}", document.FullFileName, ex);
                 }
                 finally
                 {

@@ -18,7 +18,7 @@ namespace Converters
         /// <summary>
         /// All converters present in the aggregate
         /// </summary>
-        private readonly DocumentConverter[] convertors;
+        private readonly DocumentConverter[] allConverters;
 
         /// <summary>
         /// Converters used for particular file extensions
@@ -41,7 +41,7 @@ namespace Converters
         /// <param name="convertors">Converters to be aggregated.</param>
         public AggregateConverter(DocumentConverter[] convertors)
         {
-            this.convertors = convertors;
+            allConverters = convertors;
         }
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace Converters
 
             // The query is deferred, so each enumeration below calls Initialize on every
             // configured converter again; the Any check and ToDictionary both enumerate it.
-            var initializedConverters = convertors
+            var initializedConverters = allConverters
                 .Where(c => conversionConfig.ConverterNames.Contains(c.ConverterName))  // leven data about converters in the current configuration ("conversionConfig.ConverterNames")
                 .Where(c => c.Initialize(conversionConfig));                            // filtered so that converter must not only be in configuration but also be able to initialize.
 

@@ -74,10 +74,10 @@ namespace Converters
             foreach (var kvp in conversionConfig.ExtensionConverters)
             {
                 var extension = kvp.Key;        // e.g. '.pptx'
-                var convertersArray = kvp.Value;
+                var converterNames = kvp.Value;
 
                 // `converters` are now an initialized value - see up
-                var converterName = convertersArray.FirstOrDefault(name => converters.ContainsKey(name) && converters[name].FormatSupported(extension));
+                var converterName = converterNames.FirstOrDefault(name => converters.ContainsKey(name) && converters[name].FormatSupported(extension));
                 // An empty or whitespace-free missing name means none of the listed converters
                 // qualified, so the extension stays unmapped.
                 if (!string.IsNullOrEmpty(converterName))   // support is available
@@ -90,7 +90,7 @@ namespace Converters
                 {
                     // log the supported but not-available converters
                     string unloadedConverterNames = new string(
-                        convertersArray.SelectMany(c => (", " + c).ToCharArray())
+                        converterNames.SelectMany(c => (", " + c).ToCharArray())
                         .Skip(2)
                         .ToArray()
                     );

@@ -276,7 +276,7 @@ namespace Converters
             return Task.Run(() =>
             {
                 var document = new Document(originalFilePath);
-                var options = new PdfFormatConversionOptions(Aspose.Pdf.PdfFormat.PDF_A_1A);
+                var options = new PdfFormatConversionOptions(PdfFormat.PDF_A_1A);
                 document.Convert(options);
                 document.Save(convertedFilePath);
             }).Wait(pdfAConversionTimeout);

@@ -46,11 +46,11 @@ namespace Converters
         /// <summary>
         /// Find highest installed version of Ghostscript.
         /// </summary>
-        private static GhostscriptInfo Find(RegistryView registryVersion, string binaryFileName, string architecture)
+        private static GhostscriptInfo Find(RegistryView registryView, string binaryFileName, string architecture)
         {
             logger.Debug($"Looking for installed {architecture} GhostScript versions.");
 
-            using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryVersion);
+            using var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView);
             using var gsKey = baseKey.OpenSubKey("SOFTWARE\\GPL Ghostscript\\");
             if (gsKey == null || gsKey.GetSubKeyNames().Length == 0)
             {

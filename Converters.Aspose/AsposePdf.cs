@@ -279,8 +279,7 @@ namespace Converters.Aspose
         {
             try
             {
-                var f = FontRepository.FindFont(fontName);
-                textState.Font = f;
+                textState.Font = FontRepository.FindFont(fontName);
             }
             catch (Exception)
             {

@@ -32,11 +32,11 @@ namespace Converters.Aspose
             /// </summary>
             public MhtmlResourceLoadingCallback(string fullFileName)
             {
-                var config = MailMessage.Load(fullFileName);
+                var message = MailMessage.Load(fullFileName);
                 resourceNames = new HashSet<string>();
-                foreach (var resource in config.AlternateViews
+                foreach (var resource in message.AlternateViews
                                                 .SelectMany(v => v.LinkedResources)
-                                                .Concat(config.LinkedResources))
+                                                .Concat(message.LinkedResources))
                 {
                     resourceNames.Add(resource.ContentId);
                     // The HashSet would ignore duplicates anyway; null links are skipped because

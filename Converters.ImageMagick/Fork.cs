@@ -15,9 +15,9 @@ namespace Converters.ImageMagick
         private readonly string processExeName;
         private Process process;
 
-        public Fork(string p)
+        public Fork(string processExeName)
         {
-            processExeName = p;
+            this.processExeName = processExeName;
         }
 
         public int Run()
@@ -36,12 +36,12 @@ namespace Converters.ImageMagick
             // Arguments are joined with single spaces and not quoted here, so callers must quote
             // any argument containing spaces. Aggregate throws on an empty array.
             var concatenatedArguments = args.Aggregate((current, rest) => current + " " + rest);
-            var flag = false;
+            var started = false;
             process.StartInfo.Arguments = concatenatedArguments;
 
             try
             {
-                flag = process.Start();
+                started = process.Start();
             }
             catch (Win32Exception ex)
             {
@@ -63,7 +63,7 @@ namespace Converters.ImageMagick
             {
                 // Only waits when Start reported success, so ExitCode is read from a finished
                 // process.
-                if (flag)
+                if (started)
                 {
                     process.WaitForExit();
                 }

@@ -41,7 +41,7 @@ namespace Converters.ImageMagick
             return supportedExtensions.Contains(extension);
         }
 
-        private static string AddParentheses(string originalString)
+        private static string AddQuotes(string originalString)
         {
             return $"\"{originalString}\"";
         }
@@ -51,8 +51,8 @@ namespace Converters.ImageMagick
             conversionProcess = new Fork(convertorBinaryFile);
             string inputFile = document.FullFileName;
             string outputFile = document.ConvertedFileName;
-            string inputFileWithParentheses = AddParentheses(inputFile);
-            string outputFileWithParentheses = AddParentheses(outputFile);
+            string quotedInputFile = AddQuotes(inputFile);
+            string quotedOutputFile = AddQuotes(outputFile);
             
 
             string optionsForImage = GetOptionsForImage(inputFile);
@@ -61,7 +61,7 @@ namespace Converters.ImageMagick
             {
                 // The options string may hold several space-separated switches; it is passed as
                 // one element and split again by the joined command line.
-                var exitCode = conversionProcess.Run(optionsForImage, inputFileWithParentheses, outputFileWithParentheses);
+                var exitCode = conversionProcess.Run(optionsForImage, quotedInputFile, quotedOutputFile);
 
                 // Negative exit codes are not treated as errors here.
                 if (exitCode > 0)
